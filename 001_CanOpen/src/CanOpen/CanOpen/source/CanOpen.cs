@@ -22,6 +22,31 @@ namespace CanOpen
 
         private const int NMT_MAX_NODE_ID = 128; // +1 because of nodeId 0 == master
 
+        enum CsNmt : byte
+        {
+            CS_START = NMT_Start_Node,
+            CS_STOP = NMT_Stop_Node,
+            CS_ENTER_PRE_OPERATIONAL = NMT_Enter_PreOperational,
+            CS_RESET_NODE = NMT_Reset_Node,
+            CS_RESET_COMMUNICATION = NMT_Reset_Comunication
+        }
+
+        enum CS_Commands : ushort
+        {
+            CS_PRODUCER_NMT_ERROR_CONTROL = 0x700 // boot-up and heartbeat cob-id base
+        }
+
+        // first index of each communication area in the object dictionary
+        enum Indexes : ushort
+        {
+            SDO_SVR = 0x1200,
+            SDO_CLT = 0x1280,
+            PDO_RCV = 0x1400,
+            PDO_RCV_MAP = 0x1600,
+            PDO_TRS = 0x1800,
+            PDO_TRS_MAP = 0x1A00
+        }
+
         // ===================================================================
         // SDO Definitions
         // ===================================================================
@@ -698,7 +723,7 @@ namespace CanOpen
                                             case "DefaultValue":
                                                 if (values[1].Contains("$NODEID"))
                                                 {
-                                                    uint? nodeIdValue = ConvertToType(values[1].Replace("$NODEID", "").Replace("+", ""), myEntry.Type);
+                                                    uint? nodeIdValue = ConvertToType(values[1].Replace("$NODEID", "").Replace("+", ""), myEntry.Type) as uint?;
                                                     if (nodeIdValue != null)
                                                     {
                                                         myEntry.Value = nodeIdValue.Value + NodeID;

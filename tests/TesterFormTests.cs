@@ -1,0 +1,139 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using CanOpen;
+using Xunit;
+
+namespace CanOpenTester.Tests
+{
+    /// <summary>
+    /// the CANopen Master window, clicked through as a user would, with the stand-in slave (node 5) on the bus
+    /// </summary>
+    public class TesterFormTests : IDisposable
+    {
+        readonly CANopenMaster form;
+
+        public TesterFormTests()
+        {
+            Directory.SetCurrentDirectory(Bus.Dir);
+            Environment.SetEnvironmentVariable("PCAN_STANDIN_SLAVE", "TestSlave.eds:5");
+            form = new CANopenMaster();
+            form.Show();
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("PCAN_STANDIN_SLAVE", null);
+            Master.Driver.IsInitialized = false; // the stand-in slave leaves the bus with it
+            form.Dispose();
+        }
+
+        CanOpenDev Master
+        {
+            get { return (CanOpenDev)typeof(CANopenMaster).GetField("testMaster", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form); }
+        }
+
+        T Get<T>(string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true).Single();
+        }
+
+        string Status
+        {
+            get { return Get<StatusStrip>("mainStatusStrip").Items[0].Text; }
+        }
+
+        void Click(string tab, string button)
+        {
+            Get<TabControl>("tabControlMain").SelectedTab = Get<TabPage>(tab);
+            Get<Button>(button).PerformClick();
+        }
+
+        static bool WaitFor(Func<bool> condition, int milliseconds = 2000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds)
+                    return false;
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        void StartMaster()
+        {
+            Click("tabPageControl", "btnStartMaster");
+            Assert.True(WaitFor(() => Status == "Operational"));
+        }
+
+        [Fact]
+        public void StartMasterStartsTheSlaveAfterItsBootUp()
+        {
+            bool slaveBooted = false, slaveOperational = false;
+            Master.PostSlaveBootup_Callback += (s, e) => slaveBooted |= e.NodeID == 5;
+            Master.PostSlaveStateChanged_Callback += (s, e) => slaveOperational |= e.NodeID == 5 && e.newNodeState == NodeState.Operational;
+
+            StartMaster();
+
+            Assert.True(WaitFor(() => slaveOperational));
+            Assert.True(slaveBooted);
+            Assert.False(Get<Button>("btnStartMaster").Enabled);
+            Assert.True(Get<Button>("btnStopMaster").Enabled);
+        }
+
+        [Fact]
+        public void StartMasterWithAMissingEdsFileLeavesTheFormAsItWas()
+        {
+            Get<TextBox>("tbMasterEDSFile").Text = "Missing.eds";
+            Click("tabPageControl", "btnStartMaster");
+
+            Assert.True(Get<Button>("btnStartMaster").Enabled);
+            Assert.False(Get<Button>("btnReadSDO").Enabled);
+            Assert.Equal("Not Connected", Status);
+            Assert.Empty(Get<FlowLayoutPanel>("flowPanelRX").Controls);
+        }
+
+        [Fact]
+        public void ExitClosesTheWindow()
+        {
+            var file = (ToolStripMenuItem)((MenuStrip)form.MainMenuStrip).Items[0];
+            file.DropDownItems[0].PerformClick();
+            Assert.False(form.Visible);
+        }
+
+        static Button FindOpen(Control parent)
+        {
+            return parent.Controls.OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Open") ??
+                   parent.Controls.Cast<Control>().Select(FindOpen).FirstOrDefault(b => b != null);
+        }
+
+        [Theory]
+        [InlineData("btnLoadSlaveEDSFile", "tbSlaveEDSFile")]
+        [InlineData("btnLoadMasterEDSFile", "tbMasterEDSFile")]
+        public void LoadEdsPutsTheChosenFileInItsBox(string button, string box)
+        {
+            string chosen = Bus.Eds("TestSlave.eds");
+            var timer = new System.Windows.Forms.Timer { Interval = 300 };
+            timer.Tick += (s, e) =>
+            {
+                // the open file dialog: the chosen file typed into its file name box, then Open
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Visible);
+                if (dialog == null)
+                    return;
+                timer.Stop();
+                dialog.ActiveControl.Text = chosen;
+                FindOpen(dialog).PerformClick();
+            };
+            timer.Start();
+            Click("tabPageControl", button);
+
+            Assert.Equal(chosen, Get<TextBox>(box).Text);
+        }
+    }
+}
