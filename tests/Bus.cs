@@ -17,13 +17,13 @@ namespace CanOpenTester.Tests
     public class Bus : IDisposable
     {
         public static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
-        readonly List<CanOpenDev> devices = new List<CanOpenDev>();
+        readonly List<CanDriver> drivers = new List<CanDriver>();
 
         public CanOpenDev Add(string eds, byte nodeId, bool goToInitState)
         {
             var device = new CanOpenDev(new PCANDriver.PCANDriver());
             Assert.True(device.Init(Path.Combine(Dir, eds), nodeId, goToInitState));
-            devices.Add(device);
+            Leaves(device.Driver);
             return device;
         }
 
@@ -40,10 +40,16 @@ namespace CanOpenTester.Tests
             return Add(eds, 5, true);
         }
 
+        /// <summary>a driver that leaves the bus at the end of the test</summary>
+        public void Leaves(CanDriver driver)
+        {
+            drivers.Add(driver);
+        }
+
         public void Dispose()
         {
-            foreach (var device in devices)
-                device.Driver.IsInitialized = false;
+            foreach (var driver in drivers)
+                driver.IsInitialized = false;
         }
 
         /// <summary>

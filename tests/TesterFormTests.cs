@@ -135,5 +135,43 @@ namespace CanOpenTester.Tests
 
             Assert.Equal(chosen, Get<TextBox>(box).Text);
         }
+
+        string Sdo(string tab, string button, string results, int index, string dataType)
+        {
+            string prefix = tab == "tabPageSDORead" ? "nudSDORead" : "nudSDOWrite";
+            Get<NumericUpDown>(prefix + "Index").Value = index;
+            Get<ComboBox>(tab == "tabPageSDORead" ? "cbSDOReadDataType" : "cbSDOWriteDataType").SelectedItem = dataType;
+            var box = Get<TextBox>(results);
+            string before = box.Text;
+            Click(tab, button);
+            Assert.True(WaitFor(() => box.Text != before));
+            return box.Text.Substring(before.Length).Trim();
+        }
+
+        string Read(int index, string dataType)
+        {
+            return Sdo("tabPageSDORead", "btnReadSDO", "tbResultsSDORead", index, dataType);
+        }
+
+        string Write(int index, string dataType, string value)
+        {
+            Get<TextBox>("tbSDOWriteValue").Text = value;
+            return Sdo("tabPageSDOWrite", "btnWriteSDO", "tbResultsSDOWrite", index, dataType);
+        }
+
+        [Fact]
+        public void SdoReadAndWriteTabsReachTheSlave()
+        {
+            StartMaster();
+
+            Assert.Equal("SDO Read:401", Read(0x1000, "UInt32"));
+            Assert.Equal("SDO Read:CANopen Test Slave", Read(0x1008, "String"));
+            Assert.Equal("SDO Write:SDO Wrtie: Send data OK", Write(0x2000, "UInt16", "1234"));
+            Assert.Equal("SDO Read:1234", Read(0x2000, "UInt16"));
+            Assert.Equal("SDO Write:SDO Wrtie: Send data OK", Write(0x2002, "String", "Hello CANopen"));
+            Assert.Equal("SDO Read:Hello CANopen", Read(0x2002, "String"));
+            Assert.Contains("AbortCode :06090011", Read(0x3000, "UInt32"));
+            Assert.Contains("AbortCode: 06010002", Write(0x1000, "UInt32", "1"));
+        }
     }
 }

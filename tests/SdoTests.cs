@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using CanOpen;
+using Xunit;
+
+namespace CanOpenTester.Tests
+{
+    /// <summary>
+    /// SDO transfers between the master and the slave of the shipped EDS files, through CanOpenDev's public calls
+    /// </summary>
+    public class SdoTests : IDisposable
+    {
+        const byte UInt16Type = 6, UInt32Type = 7, StringType = 9;
+        readonly Bus bus = new Bus();
+        readonly CanOpenDev master, slave;
+
+        public SdoTests()
+        {
+            master = bus.Master();
+            slave = bus.Slave();
+        }
+
+        public void Dispose()
+        {
+            bus.Dispose();
+        }
+
+        object Read(ushort index, byte dataType, bool blockMode = false)
+        {
+            object result = null;
+            Assert.Equal(0, master.readNetworkDictWithValueCallback(master, 5, index, 0, dataType, r => result = r, blockMode));
+            Assert.True(Bus.WaitFor(() => result != null));
+            return result;
+        }
+
+        object Write(ushort index, byte dataType, byte[] data, bool blockMode = false)
+        {
+            object result = null;
+            Assert.Equal(0, master.writeNetworkDictWithValueCallback(master, 5, index, 0, (uint)data.Length, dataType, data, r => result = r, 0, blockMode));
+            Assert.True(Bus.WaitFor(() => result != null));
+            return result;
+        }
+
+        object SlaveValue(ushort index)
+        {
+            return slave.ObjectDictionary[index].SubEntry[0].Value;
+        }
+
+        [Fact]
+        public void ExpeditedWriteAndReadOfANumber()
+        {
+            Assert.Equal("SDO Wrtie: Send data OK", Write(0x2000, UInt16Type, BitConverter.GetBytes((ushort)4321)));
+            Assert.Equal((ushort)4321, SlaveValue(0x2000));
+            Assert.Equal((ushort)4321, Read(0x2000, UInt16Type));
+            Assert.Equal(0x191u, Read(0x1000, UInt32Type));
+        }
+
+        [Fact]
+        public void SegmentedWriteAndReadOfAString()
+        {
+            Assert.Equal("CANopen Test Slave", Read(0x1008, StringType));
+            Assert.Equal("SDO Wrtie: Send data OK", Write(0x2002, StringType, Encoding.ASCII.GetBytes("Hello CANopen")));
+            Assert.Equal("Hello CANopen", SlaveValue(0x2002));
+            Assert.Equal("Hello CANopen", Read(0x2002, StringType));
+        }
+
+        [Fact]
+        public void BlockReadAndWriteOfAString()
+        {
+            Assert.Equal("CANopen Test Slave", Read(0x1008, StringType, true));
+            Assert.Equal("SDO Wrtie: Send data OK", Write(0x2002, StringType, Encoding.ASCII.GetBytes("Block transfer of 22 B"), true));
+            Assert.Equal("Block transfer of 22 B", SlaveValue(0x2002));
+            Assert.Equal("Block transfer of 22 B", Read(0x2002, StringType));
+        }
+
+        [Fact]
+        public void AbortsFromTheServerReachTheCaller()
+        {
+            Assert.Contains("AbortCode :06090011", (string)Read(0x3000, UInt32Type));
+            Assert.Contains("AbortCode: 06010002", (string)Write(0x1000, UInt32Type, BitConverter.GetBytes(1u)));
+            Assert.Equal(0x191u, SlaveValue(0x1000));
+            Assert.Equal(0x191u, Read(0x1000, UInt32Type)); // the aborted lines were closed
+        }
+
+        [Fact]
+        public void AReadFromAGoneSlaveTimesOutOnce()
+        {
+            slave.Driver.IsInitialized = false;
+            int calls = 0;
+            master.readNetworkDictWithValueCallback(master, 5, 0x1000, 0, UInt32Type, r => Interlocked.Increment(ref calls), false);
+
+            Thread.Sleep(2500);
+            Assert.Equal(0, calls);
+            Assert.True(Bus.WaitFor(() => calls > 0));
+            Thread.Sleep(3500);
+            Assert.Equal(1, calls);
+        }
+
+        /// <summary>
+        /// a client of its own on the bus, sending the frames that it is given to the slave's SDO server
+        /// </summary>
+        class RawClient
+        {
+            readonly PCANDriver.PCANDriver driver = new PCANDriver.PCANDriver();
+            readonly BlockingCollection<CanMsg> answers = new BlockingCollection<CanMsg>();
+
+            public RawClient(Bus bus)
+            {
+                driver.CanDataReceived += (s, e) => { if (e.msg.ID == 0x585) answers.Add(e.msg); };
+                driver.Init();
+                bus.Leaves(driver);
+            }
+
+            public byte[] Ask(params byte[] data)
+            {
+                var msg = new CanMsg { ID = 0x605, MsgLen = 8 };
+                data.CopyTo(msg.Data, 0);
+                driver.SendMsg(msg);
+                CanMsg answer;
+                Assert.True(answers.TryTake(out answer, 1000));
+                return answer.Data;
+            }
+        }
+
+        static void AssertAbort(uint abortCode, byte[] answer)
+        {
+            Assert.Equal(0x80, answer[0]);
+            Assert.Equal(abortCode, BitConverter.ToUInt32(answer, 4));
+        }
+
+        [Fact]
+        public void ServerAbortsFramesThatBreakTheProtocol()
+        {
+            master.Driver.IsInitialized = false; // the raw client takes the master's place
+            var client = new RawClient(bus);
+
+            // a segment, an upload segment request, a block end: no transfer was started
+            AssertAbort(0x08000021, client.Ask(0x00, 1, 2, 3, 4, 5, 6, 7));
+            AssertAbort(0x08000021, client.Ask(0x60));
+            AssertAbort(0x05040001, client.Ask(0xC1));
+
+            // segmented download of 10 bytes into 0x2002: the second segment does not alternate the toggle bit
+            Assert.Equal(0x60, client.Ask(0x21, 0x02, 0x20, 0x00, 10)[0]);
+            Assert.Equal(0x20, client.Ask(0x00, (byte)'a', (byte)'b', (byte)'c', (byte)'d', (byte)'e', (byte)'f', (byte)'g')[0]);
+            AssertAbort(0x05030000, client.Ask(0x05, (byte)'h', (byte)'i', (byte)'j'));
+
+            // block download of 10 bytes: its first segment numbered 2
+            Assert.Equal(0xA0, client.Ask(0xC2, 0x02, 0x20, 0x00, 10)[0]);
+            AssertAbort(0x05040003, client.Ask(0x02, (byte)'a'));
+            Assert.Equal("Label", SlaveValue(0x2002));
+        }
+    }
+}
