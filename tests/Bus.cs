@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -70,6 +71,39 @@ namespace CanOpenTester.Tests
         {
             return "\n[OptionalObjects]\n1=0x" + section.Substring(0, 4) + "\n\n[" + section + "]\nParameterName=Test " + section +
                    "\nObjectType=0x7\nDataType=" + dataType + "\nAccessType=rw\nDefaultValue=" + value + "\n";
+        }
+
+        /// <summary>
+        /// a node of the test's own on the bus: it keeps every frame that it receives, and sends the frames that it is given
+        /// </summary>
+        public class Node
+        {
+            readonly PCANDriver.PCANDriver driver = new PCANDriver.PCANDriver();
+            public readonly BlockingCollection<CanMsg> Frames = new BlockingCollection<CanMsg>();
+
+            public Node(Bus bus)
+            {
+                driver.CanDataReceived += (s, e) => Frames.Add(e.msg);
+                driver.Init();
+                bus.Leaves(driver);
+            }
+
+            public void Send(uint id, params byte[] data)
+            {
+                var msg = new CanMsg { ID = id, MsgLen = (byte)data.Length };
+                data.CopyTo(msg.Data, 0);
+                Assert.True(driver.SendMsg(msg));
+            }
+
+            /// <summary>the next frame received with this cob-id</summary>
+            public CanMsg Next(uint id, int milliseconds = 1000)
+            {
+                CanMsg msg;
+                while (Frames.TryTake(out msg, milliseconds))
+                    if (msg.ID == id)
+                        return msg;
+                throw new TimeoutException("no frame " + id.ToString("X3"));
+            }
         }
 
         public static bool WaitFor(Func<bool> condition, int milliseconds = 2000)

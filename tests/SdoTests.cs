@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -99,32 +98,6 @@ namespace CanOpenTester.Tests
             Assert.Equal(1, calls);
         }
 
-        /// <summary>
-        /// a client of its own on the bus, sending the frames that it is given to the slave's SDO server
-        /// </summary>
-        class RawClient
-        {
-            readonly PCANDriver.PCANDriver driver = new PCANDriver.PCANDriver();
-            readonly BlockingCollection<CanMsg> answers = new BlockingCollection<CanMsg>();
-
-            public RawClient(Bus bus)
-            {
-                driver.CanDataReceived += (s, e) => { if (e.msg.ID == 0x585) answers.Add(e.msg); };
-                driver.Init();
-                bus.Leaves(driver);
-            }
-
-            public byte[] Ask(params byte[] data)
-            {
-                var msg = new CanMsg { ID = 0x605, MsgLen = 8 };
-                data.CopyTo(msg.Data, 0);
-                driver.SendMsg(msg);
-                CanMsg answer;
-                Assert.True(answers.TryTake(out answer, 1000));
-                return answer.Data;
-            }
-        }
-
         static void AssertAbort(uint abortCode, byte[] answer)
         {
             Assert.Equal(0x80, answer[0]);
@@ -135,21 +108,26 @@ namespace CanOpenTester.Tests
         public void ServerAbortsFramesThatBreakTheProtocol()
         {
             master.Driver.IsInitialized = false; // the raw client takes the master's place
-            var client = new RawClient(bus);
+            var client = new Bus.Node(bus);
+            byte[] Ask(params byte[] data)
+            {
+                client.Send(0x605, data.Concat(new byte[8 - data.Length]).ToArray());
+                return client.Next(0x585).Data;
+            }
 
             // a segment, an upload segment request, a block end: no transfer was started
-            AssertAbort(0x08000021, client.Ask(0x00, 1, 2, 3, 4, 5, 6, 7));
-            AssertAbort(0x08000021, client.Ask(0x60));
-            AssertAbort(0x05040001, client.Ask(0xC1));
+            AssertAbort(0x08000021, Ask(0x00, 1, 2, 3, 4, 5, 6, 7));
+            AssertAbort(0x08000021, Ask(0x60));
+            AssertAbort(0x05040001, Ask(0xC1));
 
             // segmented download of 10 bytes into 0x2002: the second segment does not alternate the toggle bit
-            Assert.Equal(0x60, client.Ask(0x21, 0x02, 0x20, 0x00, 10)[0]);
-            Assert.Equal(0x20, client.Ask(0x00, (byte)'a', (byte)'b', (byte)'c', (byte)'d', (byte)'e', (byte)'f', (byte)'g')[0]);
-            AssertAbort(0x05030000, client.Ask(0x05, (byte)'h', (byte)'i', (byte)'j'));
+            Assert.Equal(0x60, Ask(0x21, 0x02, 0x20, 0x00, 10)[0]);
+            Assert.Equal(0x20, Ask(0x00, (byte)'a', (byte)'b', (byte)'c', (byte)'d', (byte)'e', (byte)'f', (byte)'g')[0]);
+            AssertAbort(0x05030000, Ask(0x05, (byte)'h', (byte)'i', (byte)'j'));
 
             // block download of 10 bytes: its first segment numbered 2
-            Assert.Equal(0xA0, client.Ask(0xC2, 0x02, 0x20, 0x00, 10)[0]);
-            AssertAbort(0x05040003, client.Ask(0x02, (byte)'a'));
+            Assert.Equal(0xA0, Ask(0xC2, 0x02, 0x20, 0x00, 10)[0]);
+            AssertAbort(0x05040003, Ask(0x02, (byte)'a'));
             Assert.Equal("Label", SlaveValue(0x2002));
         }
     }

@@ -173,5 +173,64 @@ namespace CanOpenTester.Tests
             Assert.Contains("AbortCode :06090011", Read(0x3000, "UInt32"));
             Assert.Contains("AbortCode: 06010002", Write(0x1000, "UInt32", "1"));
         }
+
+        string[] Listed(string panel)
+        {
+            return Get<FlowLayoutPanel>(panel).Controls.OfType<ValueInfo>().Select(v => v.VIName).ToArray();
+        }
+
+        TextBox ValueBox(string panel, string name)
+        {
+            return Get<FlowLayoutPanel>(panel).Controls.OfType<ValueInfo>().Single(v => v.VIName == name).Controls.OfType<TextBox>().Single();
+        }
+
+        [Fact]
+        public void RxTabShowsTheSlavesTransmitPdoValues()
+        {
+            StartMaster();
+            Assert.Equal(new[] { "Slave Actual Value" }, Listed("flowPanelRX"));
+            Assert.Equal("0", ValueBox("flowPanelRX", "Slave Actual Value").Text);
+
+            Write(0x2000, "UInt16", "4711");
+            Assert.True(WaitFor(() => ValueBox("flowPanelRX", "Slave Actual Value").Text == "4711", 500));
+            Assert.Equal((ushort)0, Master.ObjectDictionary[0x2000].SubEntry[0].Value); // the master's own object is left alone
+        }
+
+        [Fact]
+        public void TxTabEditsReachTheSlave()
+        {
+            StartMaster();
+            Assert.Equal(new[] { "Master Output" }, Listed("flowPanelTX"));
+            var box = ValueBox("flowPanelTX", "Master Output");
+
+            Get<TabControl>("tabControlMain").SelectedTab = Get<TabPage>("tabPageTX");
+            box.Focus();
+            box.Text = "321";
+            form.ActiveControl = Get<TabControl>("tabControlMain"); // leaving the box commits the edit
+            Assert.Equal((ushort)321, Master.ObjectDictionary[0x2000].SubEntry[0].Value);
+            Assert.True(WaitFor(() => Read(0x2001, "UInt16") == "SDO Read:321"));
+
+            box.Focus();
+            box.Text = "abc";
+            form.ActiveControl = Get<TabControl>("tabControlMain");
+            Assert.Equal((ushort)321, Master.ObjectDictionary[0x2000].SubEntry[0].Value);
+            Assert.Equal("SDO Read:321", Read(0x2001, "UInt16"));
+        }
+
+        [Fact]
+        public void RestartShowsTheSameListsAndValuesStillArrive()
+        {
+            StartMaster();
+            Click("tabPageControl", "btnStopMaster");
+            Assert.Equal("Not Started", Status);
+            Assert.Empty(Listed("flowPanelRX"));
+            StartMaster();
+
+            Assert.Equal(new[] { "Slave Actual Value" }, Listed("flowPanelRX"));
+            Assert.Equal(new[] { "Master Output" }, Listed("flowPanelTX"));
+            Assert.Equal("SDO Read:CANopen Test Slave", Read(0x1008, "String")); // each frame handled once
+            Write(0x2000, "UInt16", "99");
+            Assert.True(WaitFor(() => ValueBox("flowPanelRX", "Slave Actual Value").Text == "99", 500));
+        }
     }
 }

@@ -153,6 +153,7 @@ namespace CanOpen
                     }
                     temp.Index -= IndexOffset;
                     ObjectDictionary[TargetIndex] = temp;
+                    entry.SubEntry[i].Value = ((uint)TargetIndex << 16) | (Convert.ToUInt32(entry.SubEntry[i].Value) & 0xFFFF);
                 }
                 // now add the mapping parameter entry
                 ObjectDictionary[(ushort)(entry.Index >> 8)] = entry;
@@ -192,6 +193,8 @@ namespace CanOpen
         private void SetMappedObjects()
         {
             ushort start = quickIndexFirst.PDO_TRS_MAP;
+            pTXMappedObjects.Clear();
+            pRXMappedObjects.Clear();
 
             for (; start <= quickIndexLast.PDO_TRS_MAP; ++start)
             {

@@ -241,8 +241,9 @@ namespace CanOpen
                                     }
                                 }
 
+                        while (device.RxPDO_EventTimers.Count <= offset) device.RxPDO_EventTimers.Add(null);
                         if(device.RxPDO_EventTimers.Count > 0){
-                           event_timer = Convert.ToUInt16(device.ObjectDictionary[nextIndex].SubEntry[5].Value) ;
+                           event_timer = Convert.ToUInt16(device.ObjectDictionary[(UInt16)(device.quickIndexFirst.PDO_RCV + offset)].SubEntry[5].Value) ;
                            
                            if(event_timer != 0)
                            {

@@ -342,6 +342,7 @@ namespace CanOpen
                     if (File.Exists(pathToEDSFile))
                     {
                         LoadDictionary(pathToEDSFile);
+                        driver.CanDataReceived -= new EventHandler<CanMsgEventArgs>(driver_CanDataReceived);
                         driver.CanDataReceived += new EventHandler<CanMsgEventArgs>(driver_CanDataReceived);
                     
                         // Bind from EDS to PDO related entries
