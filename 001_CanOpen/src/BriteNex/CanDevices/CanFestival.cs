@@ -768,6 +768,7 @@ namespace CanOpen
 
         UInt32 OnHeartbeatProducerUpdate(CanOpenDev device, UInt16 index, Byte subindex)
         {
+            device.ProducerHeartbeatTime = Convert.ToUInt32(device.ObjectDictionary[0x1017].SubEntry[0].Value);
             heartbeatStop(device);
             heartbeatInit(device);
             return 0;
@@ -775,6 +776,8 @@ namespace CanOpen
 
         UInt32 OnNodeGuardUpdate(CanOpenDev device, UInt16 index, Byte subindex)
         {
+            if (device.ObjectDictionary.ContainsKey(0x100C)) device.GuardTime = Convert.ToUInt16(device.ObjectDictionary[0x100C].SubEntry[0].Value);
+            if (device.ObjectDictionary.ContainsKey(0x100D)) device.LifeTimeFactor = Convert.ToByte(device.ObjectDictionary[0x100D].SubEntry[0].Value);
             nodeguardStop(device);
             nodeguardInit(device);
             return 0;

@@ -411,7 +411,7 @@ namespace CanOpen
 
                     
                         // node ID table
-                        NMTTable = new NodeState[NMT_MAX_NODE_ID];
+                        NMTTable = Enumerable.Repeat(NodeState.Unknown_state, NMT_MAX_NODE_ID).ToArray();
 
                         // ===================================================================
                         // Guard Time/Life TimeFactor

@@ -270,7 +270,7 @@ namespace CanOpen
                                 goto endInit;
                         }
                         if(subEntry.Callbacks != null)
-                            foreach(Func<CanOpenDev, UInt16, byte, UInt32> callback in subEntry.Callbacks)
+                            foreach(Func<CanOpenDev, UInt16, byte, UInt32> callback in subEntry.Callbacks.ToList())
                                 callback(device, index, subindex);
                         if (subEntry.Attribute.HasFlag(ODAttribute.SaveInConfig))
                             
@@ -475,7 +475,7 @@ namespace CanOpen
         {
             CanMsg SyncMsg = new CanMsg();
             Debug.WriteLine("sendSYNC ");
-            SyncMsg.ID = device.COB_ID_Sync;
+            SyncMsg.ID = device.COB_ID_Sync & 0x7FF;
             SyncMsg.MsgType = MsgTypes.MSGTYPE_STANDARD; 
             SyncMsg.MsgLen = 0;
             if (device.driver.SendMsg(SyncMsg))
@@ -508,6 +508,8 @@ namespace CanOpen
 
         UInt32 OnCOB_ID_SyncUpdate(CanOpenDev device, UInt16 index, byte subindex)
         {
+            if (device.ObjectDictionary.ContainsKey(0x1005)) device.COB_ID_Sync = Convert.ToUInt32(device.ObjectDictionary[0x1005].SubEntry[0].Value);
+            if (device.ObjectDictionary.ContainsKey(0x1006)) device.Sync_Cycle_Period = Convert.ToUInt32(device.ObjectDictionary[0x1006].SubEntry[0].Value);
             startSYNC(device);
             return 0;
         }
