@@ -72,12 +72,18 @@ namespace CanOpenTester.Tests
         public void HeartbeatPeriodFollowsItsObjectAndTheConsumerNoticesTheSilence()
         {
             var master = bus.Master();
+            master.StopDevice();
+            master.StartDevice();
+            master.StopDevice();
+            master.StartDevice(); // started three times
             var slave = bus.Slave();
             var listener = new Bus.Node(bus);
             int errors = 0;
             master.HeartbeatError_Callback += (s, e) => { if (e.NodeID == 5) Interlocked.Increment(ref errors); };
 
-            Assert.Equal("SDO Wrtie: Send data OK", WriteSlave(master, 0x1017, 100, 2));
+            foreach (uint period in new uint[] { 300, 200, 100 })
+                Assert.Equal("SDO Wrtie: Send data OK", WriteSlave(master, 0x1017, period, 2));
+            Assert.Single(slave.ObjectDictionary[0x1017].SubEntry[0].Callbacks);
             while (listener.Frames.TryTake(out _)) { }
             Thread.Sleep(1000);
             int heartbeats = listener.Frames.Count(f => f.ID == 0x705);
@@ -85,7 +91,9 @@ namespace CanOpenTester.Tests
             Assert.Equal(0, errors);
 
             Assert.Equal("SDO Wrtie: Send data OK", WriteSlave(master, 0x1017, 0, 2));
-            Assert.True(Bus.WaitFor(() => errors == 1));
+            Assert.True(Bus.WaitFor(() => errors > 0));
+            Thread.Sleep(200);
+            Assert.Equal(1, errors);
         }
 
         [Fact]
@@ -137,10 +145,15 @@ namespace CanOpenTester.Tests
             var listener = new Bus.Node(bus);
 
             // the slave becomes the SYNC producer, and guards the master that it has heard from
-            Assert.Equal("SDO Wrtie: Send data OK", WriteSlave(master, 0x1006, 100, 4));
+            foreach (uint period in new uint[] { 50, 100 })
+                Assert.Equal("SDO Wrtie: Send data OK", WriteSlave(master, 0x1006, period, 4));
+            Assert.Single(slave.ObjectDictionary[0x1006].SubEntry[0].Callbacks);
             Assert.Equal("SDO Wrtie: Send data OK", WriteSlave(master, 0x1005, 0x40000080, 4));
             Assert.Equal("SDO Wrtie: Send data OK", WriteSlave(master, 0x100D, 2, 1));
-            Assert.Equal("SDO Wrtie: Send data OK", WriteSlave(master, 0x100C, 100, 2));
+            foreach (uint time in new uint[] { 50, 100 })
+                Assert.Equal("SDO Wrtie: Send data OK", WriteSlave(master, 0x100C, time, 2));
+            Assert.Single(slave.ObjectDictionary[0x100C].SubEntry[0].Callbacks);
+            Assert.Single(slave.ObjectDictionary[0x100D].SubEntry[0].Callbacks);
             while (listener.Frames.TryTake(out _)) { }
             Thread.Sleep(1000);
             var frames = listener.Frames.ToArray();

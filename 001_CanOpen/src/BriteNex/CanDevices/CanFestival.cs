@@ -678,7 +678,7 @@ namespace CanOpen
             if (device.ObjectDictionary.ContainsKey(0x1017))
             {
                 e = device.ObjectDictionary[0x1017].SubEntry;
-                if (e.Count >= 1)
+                if (e.Count >= 1 && !e[0].Callbacks.Contains(OnHeartbeatProducerUpdate))
                     { e[0].Callbacks.Add(OnHeartbeatProducerUpdate); }
             }
             device.toggle = false;
@@ -691,6 +691,7 @@ namespace CanOpen
                 {
                     if (device.ConsumerHeartbeatTimers[i] == null) device.ConsumerHeartbeatTimers[i] = new Timer();
                     device.ConsumerHeartbeatTimers[i].Interval = time;
+                    device.ConsumerHeartbeatTimers[i].Elapsed -= ConsumerHeartbeatTimer_Elapsed;
                     device.ConsumerHeartbeatTimers[i].Elapsed += ConsumerHeartbeatTimer_Elapsed;
                     device.ConsumerHeartbeatTimers[i].AutoReset = false;
                     device.ConsumerHeartbeatTimers[i].Start();
@@ -791,13 +792,13 @@ namespace CanOpen
             if (device.ObjectDictionary.ContainsKey(0x100C))
             {
                 e = device.ObjectDictionary[0x100C].SubEntry;
-                if (e.Count >= 1)
+                if (e.Count >= 1 && !e[0].Callbacks.Contains(OnNodeGuardUpdate))
                     { e[0].Callbacks.Add(OnNodeGuardUpdate); }
             }
             if (device.ObjectDictionary.ContainsKey(0x100D))
             {
                 e = device.ObjectDictionary[0x100D].SubEntry;
-                if (e.Count >= 1)
+                if (e.Count >= 1 && !e[0].Callbacks.Contains(OnNodeGuardUpdate))
                     {e[0].Callbacks.Add(OnNodeGuardUpdate);}
             }
             if (device.GuardTime > 0 && device.LifeTimeFactor != 0)

@@ -430,7 +430,7 @@ namespace CanOpen
             if (device.ObjectDictionary.ContainsKey(0x1005))
             {
                 subEntries = device.ObjectDictionary[0x1005].SubEntry;
-                if (subEntries.Count >= 1)
+                if (subEntries.Count >= 1 && !subEntries[0].Callbacks.Contains(OnCOB_ID_SyncUpdate))
                 {
                     subEntries[0].Callbacks.Add(OnCOB_ID_SyncUpdate);
                 } 
@@ -439,7 +439,7 @@ namespace CanOpen
             if (device.ObjectDictionary.ContainsKey(0x1006))
             {
                 subEntries = device.ObjectDictionary[0x1006].SubEntry;
-                if (subEntries.Count >= 1)
+                if (subEntries.Count >= 1 && !subEntries[0].Callbacks.Contains(OnCOB_ID_SyncUpdate))
                 {
                     subEntries[0].Callbacks.Add(OnCOB_ID_SyncUpdate);
                 }
