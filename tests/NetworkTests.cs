@@ -121,7 +121,7 @@ namespace CanOpenTester.Tests
         public void SyncIsSentEachPeriodAndCarriesTheSynchronousPdo()
         {
             var slave = bus.Slave(Bus.Eds("TestSlave.eds", Bus.Var("1800sub2", UInt8, "1")));
-            var master = bus.Add(Bus.Eds("TestMaster.eds", Bus.Var("1006", UInt32, "100")), 0, false);
+            var master = bus.Add(Bus.Eds("TestMaster.eds", Bus.Var("1006", UInt32, "100000"), Bus.Var("1A00sub0", UInt8, "0")), 0, false); // 100 ms, in microseconds
             master.PostSlaveBootup_Callback += (s, e) => master.MasterSendNMTstateChange(master, e.NodeID, 1);
             master.StartDevice();
             var listener = new Bus.Node(bus);
@@ -134,6 +134,8 @@ namespace CanOpenTester.Tests
             Assert.InRange(frames.Count(f => f.ID == 0x080), 7, 12);
             Assert.InRange(syncs, 8, 14);
             Assert.InRange(frames.Count(f => f.ID == 0x185), 6, 12); // the slave's TPDO, on each SYNC
+            Assert.All(frames.Where(f => f.ID == 0x205), f => Assert.Equal(0, f.MsgLen)); // the master's TPDO maps nothing
+            Assert.Contains(frames, f => f.ID == 0x205);
         }
 
         [Fact]
@@ -145,7 +147,7 @@ namespace CanOpenTester.Tests
             var listener = new Bus.Node(bus);
 
             // the slave becomes the SYNC producer, and guards the master that it has heard from
-            foreach (uint period in new uint[] { 50, 100 })
+            foreach (uint period in new uint[] { 50000, 100000 }) // in microseconds
                 Assert.Equal("SDO Wrtie: Send data OK", WriteSlave(master, 0x1006, period, 4));
             Assert.Single(slave.ObjectDictionary[0x1006].SubEntry[0].Callbacks);
             Assert.Equal("SDO Wrtie: Send data OK", WriteSlave(master, 0x1005, 0x40000080, 4));
@@ -183,9 +185,11 @@ namespace CanOpenTester.Tests
         public void RpdoThatStopsArrivingRaisesItsEventOnce()
         {
             var slave = bus.Slave();
-            var master = bus.Add("TestMaster.eds", 0, false);
+            // the master's own RPDO is disabled (the invalid bit of its cob-id set): the slave's TPDO comes after it
+            var master = bus.Add(Bus.Eds("TestMaster.eds", Bus.Var("1400sub1", UInt32, "0x80000185"), Bus.Var("1600sub0", UInt8, "0")), 0, false);
             master.LoadSlavePDOToMaster(Path.Combine(Bus.Dir, "TestSlave.eds"), 5, master);
-            master.ObjectDictionary[0x1400].SubEntry[5].Value = (ushort)300; // deadline of the slave's TPDO, sent each 100 ms
+            Assert.Equal(0x200100u, master.ObjectDictionary[0x2001].SubEntry[0].Index); // the copy of the slave's 0x2000
+            master.ObjectDictionary[0x1401].SubEntry[5].Value = (ushort)300; // deadline of the slave's TPDO, sent each 100 ms
             master.PostSlaveBootup_Callback += (s, e) => master.MasterSendNMTstateChange(master, e.NodeID, 1);
             int events = 0;
             master.RxPDO_EventTimers_Callback += (s, e) => Interlocked.Increment(ref events);

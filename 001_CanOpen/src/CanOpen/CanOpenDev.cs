@@ -146,7 +146,7 @@ namespace CanOpen
                     ODEntry temp = source.ObjectDictionary[tmp];
 
                     // change index offset and add to our object dictionary
-                    IndexOffset = (uint)tmp - (uint)TargetIndex;
+                    IndexOffset = ((uint)tmp - (uint)TargetIndex) << 8;
                     foreach (var sub in temp.SubEntry)
                     {
                         sub.Index -= IndexOffset;

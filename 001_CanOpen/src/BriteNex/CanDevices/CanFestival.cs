@@ -151,7 +151,7 @@ namespace CanOpen
             
             Byte transmit_type;
             Byte err;
-            UInt16 cobID;
+            UInt32 cobID;
             const StateMachine state2 = StateMachine.state2;
             const StateMachine state4 = StateMachine.state4;
             
@@ -183,7 +183,7 @@ namespace CanOpen
                         switch(currentState)
                         {
                             case state2: // Check if CobId matches one of RPDO
-                                cobID =   Convert.ToUInt16(device.ObjectDictionary[nextIndex].SubEntry[1].Value);
+                                cobID =   Convert.ToUInt32(device.ObjectDictionary[nextIndex].SubEntry[1].Value);
                                 if(cobID == canMsg.ID)
                                 {
                                         currentState = state4;
@@ -274,7 +274,7 @@ namespace CanOpen
                         switch(currentState)    
                         {
                         case state1:// Check if CobId matches one of TPDO
-                            cobID = Convert.ToUInt16(device.ObjectDictionary[nextIndex].SubEntry[1].Value);
+                            cobID = Convert.ToUInt32(device.ObjectDictionary[nextIndex].SubEntry[1].Value);
                             if(cobID == canMsg.ID)
                             {
                                 currentState = state4;

@@ -454,7 +454,7 @@ namespace CanOpen
                 }
 
                 device.syncTimer.AutoReset = true;
-                device.syncTimer.Interval = device.Sync_Cycle_Period;
+                device.syncTimer.Interval = device.Sync_Cycle_Period / 1000.0; // the period is in microseconds
                 device.syncTimer.Start();
             }
         }
@@ -659,7 +659,7 @@ namespace CanOpen
             Debug.WriteLine("PDO CobId is : {0:X}", System.Convert.ToUInt32(device.ObjectDictionary[pdo_ind].SubEntry[1].Value));
             Debug.WriteLine("Number of objects mapped : {0:X}", mappedVariableCount);
             {
-                do
+                while (i < mappedVariableCount)
                 {
                     byte[] DestData = new byte[8];
 
@@ -690,7 +690,6 @@ namespace CanOpen
 
                     i++;
                 }
-                while (i < mappedVariableCount);
             }
             pdoMSG.MsgLen = (byte)(1 + ((pdoSize - 1) >> 3));
             Debug.WriteLine("End scan mapped variable");
