@@ -98,6 +98,52 @@ namespace CanOpenTester.Tests
             Assert.Equal(1, calls);
         }
 
+        [Fact]
+        public void AReadThatTheClientAbortsReachesTheCallerAndFreesItsLine()
+        {
+            slave.Driver.IsInitialized = false; // a raw server takes the slave's place
+            var server = new Bus.Node(bus);
+            for (int i = 0; i < 5; i++) // more reads than the four lines
+            {
+                object result = null;
+                Assert.Equal(0, master.readNetworkDictWithValueCallback(master, 5, 0x1008, 0, StringType, r => result = r, false));
+                server.Next(0x605);
+                server.Send(0x585, 0x41, 0x08, 0x10, 0x00, 100, 0, 0, 0); // segmented, 100 bytes: more than a line holds
+                AssertAbort(0x08000000, server.Next(0x605).Data);
+                Assert.True(Bus.WaitFor(() => result != null));
+                Assert.Contains("Failed", (string)result);
+            }
+        }
+
+        [Fact]
+        public void TransfersToTwoNodesEachReachTheirOwnCaller()
+        {
+            master.Driver.IsInitialized = false; // a master with a second client, for node 6, takes its place
+            var twoClients = bus.Master(Bus.Eds("TestMaster.eds", Bus.Var("1281sub0", "0x0005", "3"), Bus.Var("1281sub1", "0x0007", "0x606"),
+                                                Bus.Var("1281sub2", "0x0007", "0x586"), Bus.Var("1281sub3", "0x0005", "6")));
+            var node6 = new Bus.Node(bus);
+            object read6 = null, read5 = null, write6 = null, write5 = null;
+
+            // node 6 answers each request only after the transfer with node 5, started later, has ended
+            twoClients.readNetworkDictWithValueCallback(twoClients, 6, 0x1000, 0, UInt32Type, r => read6 = r, false);
+            node6.Next(0x606);
+            twoClients.readNetworkDictWithValueCallback(twoClients, 5, 0x1008, 0, StringType, r => read5 = r, false);
+            Assert.True(Bus.WaitFor(() => read5 != null));
+            node6.Send(0x586, 0x43, 0x00, 0x10, 0x00, 0x78, 0x56, 0x34, 0x12);
+            Assert.True(Bus.WaitFor(() => read6 != null));
+            Assert.Equal(0x12345678u, read6);
+            Assert.Equal("CANopen Test Slave", read5);
+
+            twoClients.writeNetworkDictWithValueCallback(twoClients, 6, 0x2000, 0, 2, UInt16Type, BitConverter.GetBytes((ushort)1), r => write6 = r, 0, false);
+            node6.Next(0x606);
+            twoClients.writeNetworkDictWithValueCallback(twoClients, 5, 0x1000, 0, 4, UInt32Type, BitConverter.GetBytes(1u), r => write5 = r, 0, false);
+            Assert.True(Bus.WaitFor(() => write5 != null));
+            node6.Send(0x586, 0x60, 0x00, 0x20, 0x00, 0, 0, 0, 0);
+            Assert.True(Bus.WaitFor(() => write6 != null));
+            Assert.Equal("SDO Wrtie: Send data OK", write6);
+            Assert.Contains("AbortCode: 06010002", (string)write5);
+        }
+
         static void AssertAbort(uint abortCode, byte[] answer)
         {
             Assert.Equal(0x80, answer[0]);

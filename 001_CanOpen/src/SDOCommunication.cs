@@ -31,6 +31,14 @@ namespace CanOpen
             }
             Debug.WriteLine("Sending SDO abort ");
             ret2 = sendSDOabort(device, whoami, CliServNbr, index, subIndex, abortCode);
+
+            /* the client's callback hears of it and closes the line */
+            if ((ret == 0) && (whoami == 2)) {
+                if (device.transfers[line].Callback != null)
+                    device.transfers[line].Callback(device, Convert.ToByte(device.ObjectDictionary[(UInt16)(device.quickIndexFirst.SDO_CLT + CliServNbr)].SubEntry[3].Value));
+                else
+                    resetSDOline(device, line);
+            }
             if (ret2 != 0) {
                 Debug.WriteLine("Unable to send the SDO abort");
                 return 0xFF;
@@ -464,9 +472,7 @@ namespace CanOpen
         /// </summary>
         public byte readNetworkDictWithValueCallback(CanOpenDev device, Byte nodeId, UInt16 index, Byte subIndex, Byte dataType, Action<Object> Callback, bool useBlockMode)
         {
-            sdoReadResCallback = Callback;
-            sdoReadDataType = dataType;
-            Byte ret = readNetworkDictCallback(device, nodeId, index, subIndex, dataType, CheckReadSDO, useBlockMode);
+            Byte ret = readNetworkDictCallback(device, nodeId, index, subIndex, dataType, (dev, node) => CheckReadSDO(dev, node, dataType, Callback), useBlockMode);
             return ret;
         }
 
@@ -475,8 +481,7 @@ namespace CanOpen
         /// </summary>
         public byte writeNetworkDictWithValueCallback(CanOpenDev device, Byte nodeId, UInt16 index, Byte subIndex, UInt32 count, Byte dataType, Byte[] data, Action<object> Callback, Byte endianize, bool useBlockMode)
         {
-            sdoWriteResCallback = Callback;
-            Byte ret = writeNetworkDictCallback(device, nodeId, index, subIndex, count, dataType, data, CheckWriteSDO, endianize, useBlockMode);
+            Byte ret = writeNetworkDictCallback(device, nodeId, index, subIndex, count, dataType, data, (dev, node) => CheckWriteSDO(dev, node, Callback), endianize, useBlockMode);
             return ret;
         }
 
@@ -582,7 +587,7 @@ namespace CanOpen
         }
 
 
-        private void CheckReadSDO(CanOpenDev device, byte nodeid)
+        private void CheckReadSDO(CanOpenDev device, byte nodeid, Byte sdoReadDataType, Action<object> sdoReadResCallback)
         {
             Object iResult = null;
             Byte[] dataRead = new Byte[SDO_MAX_LENGTH_TRANSFER*2];
@@ -621,7 +626,7 @@ namespace CanOpen
                 sdoReadResCallback(iResult);
         }
 
-        private void CheckWriteSDO(CanOpenDev device, byte nodeid)
+        private void CheckWriteSDO(CanOpenDev device, byte nodeid, Action<object> sdoWriteResCallback)
         {
             CanOpenDev.AbortCodes abortCode = AbortCodes.OD_SUCCESSFUL;
             string iResult = "";
@@ -1317,7 +1322,7 @@ namespace CanOpen
             TransferSDO transfer = device.transfers[line];
             UInt32 nbBytes;
 
-            transfer.lastblockoffset = (Byte)transfer.offset;
+            transfer.lastblockoffset = transfer.offset;
             for (Byte SeqNo = 1; SeqNo <= transfer.blksize; SeqNo++)
             {
                 Byte[] data = new Byte[8];

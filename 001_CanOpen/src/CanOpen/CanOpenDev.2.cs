@@ -154,7 +154,7 @@ namespace CanOpen
             public byte blksize;
             public byte ackseq;
             public uint objsize;
-            public byte lastblockoffset;
+            public uint lastblockoffset;
             public byte seqno;
             public byte endfield;
             public RXStep rxstep;

@@ -259,9 +259,6 @@ namespace CanOpen
         // SDO Client/Server Transfer
         // ===================================================================
         private List<TransferSDO> transfers = new List<TransferSDO>(SDO_MAX_SIMULTANEOUS_TRANSFERS);
-        private Action<object> sdoReadResCallback = null;
-        private Action<object> sdoWriteResCallback = null;
-        private byte sdoReadDataType = 0;
 
         // ===================================================================
         // Object Dictionary
