@@ -64,6 +64,10 @@ namespace CanOpenTester.Tests
             Assert.Equal("SDO Wrtie: Send data OK", Write(0x2002, StringType, Encoding.ASCII.GetBytes("Hello CANopen")));
             Assert.Equal("Hello CANopen", SlaveValue(0x2002));
             Assert.Equal("Hello CANopen", Read(0x2002, StringType));
+
+            // more than a line holds: refused at once, and the line stays free
+            Assert.Equal(0xFF, master.writeNetworkDictWithValueCallback(master, 5, 0x2002, 0, 40, StringType, new byte[40], r => { }, 0, false));
+            Assert.Equal("Hello CANopen", Read(0x2002, StringType));
         }
 
         [Fact]
@@ -82,6 +86,12 @@ namespace CanOpenTester.Tests
             Assert.Contains("AbortCode: 06010002", (string)Write(0x1000, UInt32Type, BitConverter.GetBytes(1u)));
             Assert.Equal(0x191u, SlaveValue(0x1000));
             Assert.Equal(0x191u, Read(0x1000, UInt32Type)); // the aborted lines were closed
+
+            // a server's string longer than a line holds: out of memory, and the server goes on answering
+            slave.Driver.IsInitialized = false;
+            bus.Slave(Bus.Eds("TestSlave.eds", Bus.Var("2002", "0x0009", "A string of forty characters, 123456789")));
+            Assert.Contains("AbortCode :05040005", (string)Read(0x2002, StringType));
+            Assert.Equal(0x191u, Read(0x1000, UInt32Type));
         }
 
         [Fact]

@@ -293,7 +293,11 @@ namespace CanOpen
             } else
                 initSDOline(device, line, CliServNbr, index, subIndex, SDOStatus.SDO_DOWNLOAD_IN_PROGRESS);
 
-            device.transfers[line].count = count;
+            if (setSDOlineRestBytes(device, line, count) != 0)
+            {
+                resetSDOline(device, line);
+                return 0xFF;
+            }
             device.transfers[line].dataType = dataType;
 
             for (i = 0; i < count; i++)
@@ -533,7 +537,11 @@ namespace CanOpen
             else
                 initSDOline(device,line, CliServNbr, index, subIndex,  SDOStatus.SDO_DOWNLOAD_IN_PROGRESS);
 
-            device.transfers[line].count = count;
+            if (setSDOlineRestBytes(device, line, count) != 0)
+            {
+                resetSDOline(device, line);
+                return 0xFF;
+            }
             device.transfers[line].dataType = dataType;
 
             for (i = 0; i < count; i++)

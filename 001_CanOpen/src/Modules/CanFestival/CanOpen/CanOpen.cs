@@ -138,6 +138,12 @@ namespace CanOpen
                     goto endInit;
                 }
 
+                if (copySource.Length > DestData.Length)
+                {
+                    returnCode = AbortCodes.SDOABT_OUT_OF_MEMORY;
+                    goto endInit;
+                }
+
                 for (int i = 0; i < copySource.Length; i++)
                 {
                     DestData[i] = copySource[i];
