@@ -32,13 +32,8 @@ namespace CanOpen
             Debug.WriteLine("Sending SDO abort ");
             ret2 = sendSDOabort(device, whoami, CliServNbr, index, subIndex, abortCode);
 
-            /* the client's callback hears of it and closes the line */
-            if ((ret == 0) && (whoami == 2)) {
-                if (device.transfers[line].Callback != null)
-                    device.transfers[line].Callback(device, Convert.ToByte(device.ObjectDictionary[(UInt16)(device.quickIndexFirst.SDO_CLT + CliServNbr)].SubEntry[3].Value));
-                else
-                    resetSDOline(device, line);
-            }
+            if ((ret == 0) && (whoami == 2))
+                closeAbortedSDOline(device, line);
             if (ret2 != 0) {
                 Debug.WriteLine("Unable to send the SDO abort");
                 return 0xFF;
@@ -874,12 +869,23 @@ namespace CanOpen
                 transfer.abortCode = AbortCodes.SDOABT_TIMED_OUT;
                 sendSDOabort(this, transfer.whoami, transfer.CliServNbr, transfer.index, transfer.subIndex, AbortCodes.SDOABT_TIMED_OUT);
 
-                /* the client's callback hears of it and closes the line */
-                if (transfer.whoami == SDO_CLIENT && transfer.Callback != null)
-                    transfer.Callback(this, Convert.ToByte(ObjectDictionary[(UInt16)(quickIndexFirst.SDO_CLT + transfer.CliServNbr)].SubEntry[3].Value));
+                if (transfer.whoami == SDO_CLIENT)
+                    closeAbortedSDOline(this, line);
                 else
                     resetSDOline(this, line);
             }
+        }
+
+        /// <summary>
+        /// a client line aborted here: its callback hears of it and closes the line, else the line is reset
+        /// </summary>
+        private void closeAbortedSDOline(CanOpenDev device, Byte line)
+        {
+            TransferSDO transfer = device.transfers[line];
+            if (transfer.Callback != null)
+                transfer.Callback(device, Convert.ToByte(device.ObjectDictionary[(UInt16)(device.quickIndexFirst.SDO_CLT + transfer.CliServNbr)].SubEntry[3].Value));
+            else
+                resetSDOline(device, line);
         }
 
         /// <summary>
