@@ -342,9 +342,9 @@ namespace CanOpen
         void RxPDO_EventTimers_Elapsed(object sender, ElapsedEventArgs e)
         {
             Debug.WriteLine("RxPDO_EventTimers_Elapsed");
-            if (NodeGuardHandler!=null)
+            if (RxPDOEventTimerHandler!=null)
             {
-                NodeGuardHandler(this, new DevInfoArgs { dev = this, NodeID = 0 });
+                RxPDOEventTimerHandler(this, new DevInfoArgs { dev = this, NodeID = 0 });
             }
         }
 
@@ -391,9 +391,9 @@ namespace CanOpen
 
                         device.State = NodeState.Initialisation;
                         switchCommunicationState(device, comState);
-                        if (HeartbeatHandler != null)
+                        if (InitialisationEntered != null)
                         {
-                            HeartbeatHandler(this, new DevInfoArgs { dev = device });
+                            InitialisationEntered(this, new DevInfoArgs { dev = device });
                         }
                         setState(device, NodeState.Pre_operational);
                         break;
@@ -411,9 +411,9 @@ namespace CanOpen
                         device.State = NodeState.Pre_operational;
                         switchCommunicationState(device, comState);
 
-                        if (LssHandler != null)
+                        if (PreOperationalEntered != null)
                         {
-                            LssHandler(this, new DevInfoArgs { dev = device });
+                            PreOperationalEntered(this, new DevInfoArgs { dev = device });
                         }
 
                         if (!device.iam_a_slave)
@@ -464,9 +464,9 @@ namespace CanOpen
                         device.State = NodeState.Stopped;
                         newState = NodeState.Stopped;
                         switchCommunicationState(device, comState);
-                        if (ObjectChangedHandler != null)
+                        if (StoppedEntered != null)
                         {
-                            ObjectChangedHandler(this, new DevInfoArgs { dev = device });
+                            StoppedEntered(this, new DevInfoArgs { dev = device });
                         }
                         break;
                     default:
@@ -851,9 +851,9 @@ namespace CanOpen
                        {
                             Debug.WriteLine("Node Guard alarm for nodeId : {0:X}", index);
                            
-                            if (device.DevInfoChanged!=null)
+                            if (device.NodeGuardFailed!=null)
                             {
-                                device.DevInfoChanged(device, new DevInfoArgs { dev = device, NodeID = index });
+                                device.NodeGuardFailed(device, new DevInfoArgs { dev = device, NodeID = index });
                             }
                             device.NMTTable[index] = NodeState.Disconnected;
                         }

@@ -416,13 +416,13 @@ namespace CanOpen
         byte proceedSYNC(CanOpenDev device)
         {
             Debug.WriteLine("SYNC received. Proceed. ");
-            if (device.StateChangedHandler != null) StateChangedHandler(this, new DevInfoArgs { dev = device });
+            if (device.PostSyncHandler != null) PostSyncHandler(this, new DevInfoArgs { dev = device });
             if (device.ComState.csSDO != 1)
             {
                 return 0;
             }
             byte retval = sendPDOevent(device, SYNC);
-            if (device.NmtCommandHandler != null) device.NmtCommandHandler(this, new DevInfoArgs { dev = device });
+            if (device.PostTPDOHandler != null) device.PostTPDOHandler(this, new DevInfoArgs { dev = device });
             return retval;
         }
 

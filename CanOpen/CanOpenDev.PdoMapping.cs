@@ -328,8 +328,8 @@ namespace CanOpen
                             break;
                         case (byte)CsNmt.CS_RESET_NODE:
                             // post the reset node message
-                            if (device.BootUpHandler != null)
-                                device.BootUpHandler(this, new DevInfoArgs { dev = device });
+                            if (device.NodeResetHandler != null)
+                                device.NodeResetHandler(this, new DevInfoArgs { dev = device });
                             setState(device, NodeState.Initialisation);
 
                             break;
@@ -337,8 +337,8 @@ namespace CanOpen
                             // node id will remain the same
                             var nodeid = device.NodeID;
                             // post the reset communication message
-                            if (device.SyncHandler != null)
-                                device.SyncHandler(this, new DevInfoArgs { dev = device });
+                            if (device.CommunicationsResetHandler != null)
+                                device.CommunicationsResetHandler(this, new DevInfoArgs { dev = device });
                             // re-storethe node id
                             device.pNodeID = nodeid;
                             setNodeId(device, nodeid);
@@ -381,13 +381,13 @@ namespace CanOpen
 
         public event EventHandler<DevInfoArgs> NMT_Slave_Node_Reset_Callback
         {
-            add { BootUpHandler += value; }
-            remove { BootUpHandler -= value; }
+            add { NodeResetHandler += value; }
+            remove { NodeResetHandler -= value; }
         }
         public event EventHandler<DevInfoArgs> NMT_Slave_Communications_Reset_Callback
         {
-            add { SyncHandler += value; }
-            remove { SyncHandler -= value; }
+            add { CommunicationsResetHandler += value; }
+            remove { CommunicationsResetHandler -= value; }
         }
         public event EventHandler<DevInfoArgs> HeartbeatError_Callback
         {
@@ -406,8 +406,8 @@ namespace CanOpen
         }
         public event EventHandler<DevInfoArgs> RxPDO_EventTimers_Callback
         {
-            add { NodeGuardHandler += value; }
-            remove { NodeGuardHandler -= value; }
+            add { RxPDOEventTimerHandler += value; }
+            remove { RxPDOEventTimerHandler -= value; }
         }
         public event EventHandler<DevInfoArgs> PostEMCY_Callback
         {
@@ -416,13 +416,13 @@ namespace CanOpen
         }
         public event EventHandler<DevInfoArgs> Initialisation_Callback
         {
-            add { HeartbeatHandler += value; }
-            remove { HeartbeatHandler -= value; }
+            add { InitialisationEntered += value; }
+            remove { InitialisationEntered -= value; }
         }
         public event EventHandler<DevInfoArgs> PreOperational_Callback
         {
-            add { LssHandler += value; }
-            remove { LssHandler -= value; }
+            add { PreOperationalEntered += value; }
+            remove { PreOperationalEntered -= value; }
         }
         public event EventHandler<DevInfoArgs> Operational_Callback
         {
@@ -431,23 +431,23 @@ namespace CanOpen
         }
         public event EventHandler<DevInfoArgs> Stopped_Callback
         {
-            add { ObjectChangedHandler += value; }
-            remove { ObjectChangedHandler -= value; }
+            add { StoppedEntered += value; }
+            remove { StoppedEntered -= value; }
         }
         public event EventHandler<DevInfoArgs> PostSync_Callback
         {
-            add { StateChangedHandler += value; }
-            remove { StateChangedHandler -= value; }
+            add { PostSyncHandler += value; }
+            remove { PostSyncHandler -= value; }
         }
         public event EventHandler<DevInfoArgs> PostTPDO_Callback
         {
-            add { NmtCommandHandler += value; }
-            remove { NmtCommandHandler -= value; }
+            add { PostTPDOHandler += value; }
+            remove { PostTPDOHandler -= value; }
         }
         public event EventHandler<DevInfoArgs> NodeGuardError_Callback
         {
-            add { DevInfoChanged += value; }
-            remove { DevInfoChanged -= value; }
+            add { NodeGuardFailed += value; }
+            remove { NodeGuardFailed -= value; }
         }
         public event EventHandler<DevInfoArgs> StoreODSubIndex_Callback
         {

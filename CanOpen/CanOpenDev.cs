@@ -110,20 +110,20 @@ namespace CanOpen
         // ===================================================================
         // Events
         // ===================================================================
-        private EventHandler<DevInfoArgs> BootUpHandler;
-        private EventHandler<DevInfoArgs> SyncHandler;
+        private EventHandler<DevInfoArgs> NodeResetHandler;
+        private EventHandler<DevInfoArgs> CommunicationsResetHandler;
         private EventHandler<DevInfoArgs> ConsumerHeartbeatFailed;
         private EventHandler<DevInfoArgs> NodeStateChanged;
         private EventHandler<DevInfoArgs> NodeBootedUp;
-        private EventHandler<DevInfoArgs> NodeGuardHandler;
+        private EventHandler<DevInfoArgs> RxPDOEventTimerHandler;
         private EventHandler<DevInfoArgs> EmergencyHandler;
-        private EventHandler<DevInfoArgs> HeartbeatHandler;
-        private EventHandler<DevInfoArgs> LssHandler;
+        private EventHandler<DevInfoArgs> InitialisationEntered;
+        private EventHandler<DevInfoArgs> PreOperationalEntered;
         private EventHandler<DevInfoArgs> OperationalEntered;
-        private EventHandler<DevInfoArgs> ObjectChangedHandler;
-        private EventHandler<DevInfoArgs> StateChangedHandler;
-        private EventHandler<DevInfoArgs> NmtCommandHandler;
-        private EventHandler<DevInfoArgs> DevInfoChanged;
+        private EventHandler<DevInfoArgs> StoppedEntered;
+        private EventHandler<DevInfoArgs> PostSyncHandler;
+        private EventHandler<DevInfoArgs> PostTPDOHandler;
+        private EventHandler<DevInfoArgs> NodeGuardFailed;
         private EventHandler<DevInfoArgs> ConfigSaveRequested;
 
 
