@@ -226,16 +226,16 @@ namespace CanOpen
                                         CopyBits(SizeInBit, canMsg.Data, (byte)(pbOffsetBit >> 3), (byte)(pbOffsetBit % 8), 0, (byte[]) reply, 0, 0, 0);
                                         dataSize = (uint)(1 + ((SizeInBit - 1) >> 3));
 
-                                        if (SetODEntry(device, (ushort)(map >> SDO_BLOCK_SIZE), (byte)((map >> 8) & 0xFF), reply, dataSize, false) != AbortCodes.OD_SUCCESSFUL)
+                                        if (SetODEntry(device, (ushort)(map >> 16), (byte)((map >> 8) & 0xFF), reply, dataSize, false) != AbortCodes.OD_SUCCESSFUL)
                                         {
                                             Debug.WriteLine("Error Accessing to the mapped var: {0:X}", (i + 1));
-                                            Debug.WriteLine("Mapped at index: {0:X}",map >> SDO_BLOCK_SIZE);
+                                            Debug.WriteLine("Mapped at index: {0:X}",map >> 16);
                                             Debug.WriteLine("Subindex: {0:X}", (map >> 8) & 0xFF);
                                             return 0xFF;
 
                                         }
                                         Debug.WriteLine("Variable updated by PDO cobid : {0:X}", canMsg.ID);
-                                        Debug.WriteLine("Mapped at index: {0:X}", map >> SDO_BLOCK_SIZE);
+                                        Debug.WriteLine("Mapped at index: {0:X}", map >> 16);
                                         Debug.WriteLine("Subindex: {0:X}", (int)(map >> 8) & 0xFF );
                                         pbOffsetBit = (byte)(pbOffsetBit + SizeInBit);
                                     }

@@ -329,32 +329,32 @@ namespace CanOpen
                         return value == "1" ? true : false;
                     case ODType.int8:
                         if (value.Contains("0x"))
-                            return Convert.ToSByte(value.Replace("0x", ""), SDO_BLOCK_SIZE);
+                            return Convert.ToSByte(value.Replace("0x", ""), 16);
                         else
                             return Convert.ToSByte(value);
                     case ODType.int16:
                         if (value.Contains("0x"))
-                            return Convert.ToInt16(value.Replace("0x", ""), SDO_BLOCK_SIZE);
+                            return Convert.ToInt16(value.Replace("0x", ""), 16);
                         else
                             return Convert.ToInt16(value);
                     case ODType.int32:
                         if (value.Contains("0x"))
-                            return Convert.ToInt32(value.Replace("0x", ""), SDO_BLOCK_SIZE);
+                            return Convert.ToInt32(value.Replace("0x", ""), 16);
                         else
                             return Convert.ToInt32(value);
                     case ODType.uint8:
                         if (value.Contains("0x"))
-                            return Convert.ToByte(value.Replace("0x", ""), SDO_BLOCK_SIZE);
+                            return Convert.ToByte(value.Replace("0x", ""), 16);
                         else
                             return Convert.ToByte(value);
                     case ODType.uint16:
                         if (value.Contains("0x"))
-                            return Convert.ToUInt16(value.Replace("0x", ""), SDO_BLOCK_SIZE);
+                            return Convert.ToUInt16(value.Replace("0x", ""), 16);
                         else
                             return Convert.ToUInt16(value);
                     case ODType.uint32:
                         if (value.Contains("0x"))
-                            return Convert.ToUInt32(value.Replace("0x", ""), SDO_BLOCK_SIZE);
+                            return Convert.ToUInt32(value.Replace("0x", ""), 16);
                         else
                             return Convert.ToUInt32(value);
                     case ODType.real32:

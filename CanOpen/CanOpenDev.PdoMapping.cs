@@ -140,7 +140,7 @@ namespace CanOpen
                     Debug.WriteLine("Got mapping parameter at index: " + TargetIndex.ToString("X4"));
 
                     // the mapped object's index is held in the upper bits of the mapping entry
-                    ushort tmp = (ushort)(Convert.ToUInt32(entry.SubEntry[i].Value) >> SDO_BLOCK_SIZE); 
+                    ushort tmp = (ushort)(Convert.ToUInt32(entry.SubEntry[i].Value) >> 16); 
                     
                     // get entry from second object dictionary
                     ODEntry temp = source.ObjectDictionary[tmp];
@@ -205,9 +205,9 @@ namespace CanOpen
                     var id = Convert.ToUInt32(ObjectDictionary[start].SubEntry[i].Value);
                     Debug.WriteLine("Got mapping parameter at index: " + id.ToString("X4"));
 
-                    if (ObjectDictionary.ContainsKey((ushort)(id >> SDO_BLOCK_SIZE)))
+                    if (ObjectDictionary.ContainsKey((ushort)(id >> 16)))
                     {
-                      pTXMappedObjects.Add(new MappedObject((ushort)(id >> SDO_BLOCK_SIZE), 0, this));
+                      pTXMappedObjects.Add(new MappedObject((ushort)(id >> 16), 0, this));
                     }
                 }
             }
@@ -223,9 +223,9 @@ namespace CanOpen
                     var id = Convert.ToUInt32(ObjectDictionary[start].SubEntry[i].Value);
                     Debug.WriteLine("Got mapping parameter at index: " + id.ToString("X4"));
 
-                    if (ObjectDictionary.ContainsKey((ushort)(id >> SDO_BLOCK_SIZE)))
+                    if (ObjectDictionary.ContainsKey((ushort)(id >> 16)))
                     {
-                        pRXMappedObjects.Add(new MappedObject((ushort)(id >> SDO_BLOCK_SIZE), 0, this));
+                        pRXMappedObjects.Add(new MappedObject((ushort)(id >> 16), 0, this));
                     }
                 }
             }

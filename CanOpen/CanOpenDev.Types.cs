@@ -159,7 +159,7 @@ namespace CanOpen
             public byte endfield;
             public RXStep rxstep;
             public byte dataType;
-            public byte[] data = new byte[CanOpenDev.SDO_BLOCK_SIZE * 2];
+            public byte[] data = new byte[SDO_MAX_LENGTH_TRANSFER];
             public byte[] tmpData = new byte[8];
             public Timer timer;
             public System.Action<CanOpenDev, byte> Callback ;
