@@ -79,7 +79,7 @@ namespace CanOpen
 
         void PDOInit(CanOpenDev device)
         {
-            UInt16 firstIndex = 0x1800;
+            UInt16 firstIndex = (UInt16)Indexes.PDO_TRS;
             UInt16 lastIndex = device.quickIndexFirst.PDO_TRS;
             UInt16 infcount = device.quickIndexLast.PDO_TRS;
             if (lastIndex > 0)
@@ -288,10 +288,10 @@ namespace CanOpen
                         break;
                         case state4: // Check the transmission type of the TPDO
                             transmit_type =  Convert.ToByte( device.ObjectDictionary[nextIndex].SubEntry[2].Value);
-                            if(transmit_type == 0xFD){
+                            if(transmit_type == (byte)TransmissionType.TRANS_RTR){
                                 currentState = state5;
                             }
-                            else if(transmit_type == 0xFC)
+                            else if(transmit_type == (byte)TransmissionType.TRANS_RTR_SYNC)
                             {
                             
                                 if((device.PDOStatusList[offset].transmit_type_parameter & 0x1) > 0){
@@ -303,7 +303,7 @@ namespace CanOpen
                                     currentState = state5;
                                 }
                              }   
-                            else if(transmit_type == 0xFF || transmit_type == 0xFE)
+                            else if(transmit_type == (byte)TransmissionType.TRANS_EVENT_PROFILE || transmit_type == (byte)TransmissionType.TRANS_EVENT_SPECIFIC)
                             {
                                 //Stop the timers
                   
@@ -418,7 +418,7 @@ namespace CanOpen
 
                         if (!device.iam_a_slave)
                         {
-                            MasterSendNMTstateChange(device, 0, 0x81);
+                            MasterSendNMTstateChange(device, 0, NMT_Reset_Node);
                             setState(device, NodeState.Operational);
                         }
                         break;
@@ -539,7 +539,7 @@ namespace CanOpen
             ushort cobId = (ushort)msg.ID;
             switch (cobId >> 7) // functional part of ID
             {
-                case 1: // remaining id:  FUNCTION_NMT, FUNCTION_SYNC, FUNCTION_EMCY, FUNCTION_SDOTX, FUNCTION_SDORX);
+                case SYNC: // remaining id:  FUNCTION_NMT, FUNCTION_SYNC, FUNCTION_EMCY, FUNCTION_SDOTX, FUNCTION_SDORX);
                     if (cobId == 0x080)
                     {
                         if (device.ComState.csSYNC == 1)
@@ -552,31 +552,31 @@ namespace CanOpen
                     }
                     break;
                 
-                case 3: // FUNCTION_RPDO :
-                case 4:// FUNCTION_RPDO|0x01 :
-                case 5:// FUNCTION_RPDO|0x02 :
-                case 6:// FUNCTION_RPDO|0x03 :
+                case PDO1tx: // FUNCTION_RPDO :
+                case PDO1rx:// FUNCTION_RPDO|0x01 :
+                case PDO2tx:// FUNCTION_RPDO|0x02 :
+                case PDO2rx:// FUNCTION_RPDO|0x03 :
 
-                case 7:// FUNCTION_RPDO|0x04 :
-                case 8:// FUNCTION_RPDO|0x05 :
-                case 9:// FUNCTION_RPDO|0x06 :
-                case 10:// FUNCTION_RPDO|0x07 :
+                case PDO3tx:// FUNCTION_RPDO|0x04 :
+                case PDO3rx:// FUNCTION_RPDO|0x05 :
+                case PDO4tx:// FUNCTION_RPDO|0x06 :
+                case PDO4rx:// FUNCTION_RPDO|0x07 :
                     if (device.ComState.csPDO == 1)
                         proceedPDO(device, msg);
 
                     break;
-                case 11: // FUNCTION_SDOTX :
-                case 12: // FUNCTION_SDORX :
+                case SDOtx: // FUNCTION_SDOTX :
+                case SDOrx: // FUNCTION_SDORX :
                     if (device.ComState.csSDO == 1)
                         proceedSDO(device, msg);
 
                     break;
-                case 14: // FUNCTION_NODE_GUARD 
+                case NODE_GUARD: // FUNCTION_NODE_GUARD 
                     if (device.ComState.csLifeGuard == 1)
                         proceedNODE_GUARD(device, msg);
 
                     break;
-                case 0: // if our device is supposed to be a slave
+                case NMT: // if our device is supposed to be a slave
                     if(device.iam_a_slave)
                         proceedNMTstateChange(device, msg);
                     break;
@@ -723,7 +723,7 @@ namespace CanOpen
             if (device.ProducerHeartbeatTime != 0)
             {
                 CanMsg m = new CanMsg();
-                ushort id = (ushort)(device.NodeID + 0x700);
+                ushort id = (ushort)(device.NodeID + (ushort)CS_Commands.CS_PRODUCER_NMT_ERROR_CONTROL);
 
                 m.ID = id;
                 m.MsgLen = 1;

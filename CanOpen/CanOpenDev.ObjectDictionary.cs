@@ -421,7 +421,7 @@ namespace CanOpen
             {
                 return 0;
             }
-            byte retval = sendPDOevent(device, SYNC);
+            byte retval = sendPDOevent(device, 1);
             if (device.PostTPDOHandler != null) device.PostTPDOHandler(this, new DevInfoArgs { dev = device });
             return retval;
         }
@@ -523,8 +523,7 @@ namespace CanOpen
         public byte MasterSendNMTnodeguard(CanOpenDev device, byte nodeId)
         {
             CanMsg NMTmsg = new CanMsg();
-            UInt16 nodeIdC = (UInt16)(nodeId | 0x700);
-            NMTmsg.ID = nodeIdC;
+            NMTmsg.ID = (UInt16)(nodeId | (ushort)CS_Commands.CS_PRODUCER_NMT_ERROR_CONTROL);
             NMTmsg.MsgType = MsgTypes.MSGTYPE_RTR;
             NMTmsg.MsgLen = 0;
             Debug.WriteLine("Send_NODE_GUARD to node : {0:X}", nodeId);
@@ -584,7 +583,7 @@ namespace CanOpen
                             }
                             trans_type = (TransmissionType)Enum.Parse(typeof(TransmissionType), device.ObjectDictionary[pdo_ind].SubEntry[2].Value.ToString());
                             Debug.WriteLine("Reading PDO at index : {0:X}", 0x1800 + pdoNum);
-                            if (isSyncEvent != 0 && (int)trans_type >= 1 && (int)trans_type <= 240 && device.PDOStatusList.Count > pdoNum && (PDOStatusList[pdoNum].transmit_type_parameter = (byte)(PDOStatusList[pdoNum].transmit_type_parameter + 1)) == (byte)trans_type)
+                            if (isSyncEvent != 0 && trans_type >= TransmissionType.TRANS_SYNC_MIN && trans_type <= TransmissionType.TRANS_SYNC_MAX && device.PDOStatusList.Count > pdoNum && (PDOStatusList[pdoNum].transmit_type_parameter = (byte)(PDOStatusList[pdoNum].transmit_type_parameter + 1)) == (byte)trans_type)
                             {
                                 device.PDOStatusList[pdoNum].transmit_type_parameter = 0;
                                 Debug.WriteLine("PDO is on SYNCHRO. Trans type : {0:X}", trans_type);
@@ -612,7 +611,7 @@ namespace CanOpen
                                 state = StateMachine.state11;
                                 break;
                             }
-                            if ((isSyncEvent > 0 && (int)trans_type == 0) || (isSyncEvent == 0 && (trans_type == TransmissionType.TRANS_EVENT_PROFILE || trans_type == TransmissionType.TRANS_EVENT_SPECIFIC) && (device.PDOStatusList[pdoNum].transmit_type_parameter & 0x01) <= 0))
+                            if ((isSyncEvent > 0 && trans_type == TransmissionType.TRANS_SYNC_ACYCLIC) || (isSyncEvent == 0 && (trans_type == TransmissionType.TRANS_EVENT_PROFILE || trans_type == TransmissionType.TRANS_EVENT_SPECIFIC) && (device.PDOStatusList[pdoNum].transmit_type_parameter & 0x01) <= 0))
                             {
                                 sendOnePDOevent(device, pdoNum);
                                 state = StateMachine.state11;

@@ -463,7 +463,7 @@ namespace CanOpen
         /// <param name="device"></param>
         private void resetSDO(CanOpenDev device)
         {
-            for (byte i = 0; i < 4; i++)
+            for (byte i = 0; i < SDO_MAX_SIMULTANEOUS_TRANSFERS; i++)
                 resetSDOline(device, i);
         }
 

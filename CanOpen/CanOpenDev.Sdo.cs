@@ -19,12 +19,12 @@ namespace CanOpen
             ret = getSDOlineOnUse(device , CliServNbr, whoami, out line);
             if (ret == 0) Debug.WriteLine("FailedSDO : line found : {0:X}", line);
 
-            if ( (ret == 0) && (whoami == 1) ) {
+            if ( (ret == 0) && (whoami == SDO_SERVER) ) {
                 resetSDOline(device, line);
                 Debug.WriteLine("FailedSDO : line released : {0:X}", line);
             }
 
-            if ((ret == 0) && (whoami == 2)) {
+            if ((ret == 0) && (whoami == SDO_CLIENT)) {
                 StopSDO_TIMER(device, line);
                 device.transfers[line].state = SDOStatus.SDO_ABORTED_INTERNAL;
                 device.transfers[line].abortCode = abortCode;
@@ -32,7 +32,7 @@ namespace CanOpen
             Debug.WriteLine("Sending SDO abort ");
             ret2 = sendSDOabort(device, whoami, CliServNbr, index, subIndex, abortCode);
 
-            if ((ret == 0) && (whoami == 2))
+            if ((ret == 0) && (whoami == SDO_CLIENT))
                 closeAbortedSDOline(device, line);
             if (ret2 != 0) {
                 Debug.WriteLine("Unable to send the SDO abort");
@@ -47,7 +47,7 @@ namespace CanOpen
             line = 0;
 
 
-                for (Byte i = 0; i < 4; i++)
+                for (Byte i = 0; i < SDO_MAX_SIMULTANEOUS_TRANSFERS; i++)
                 {
                 if ((device.transfers[i].state != SDOStatus.SDO_RESET) &&
                     (device.transfers[i].state != SDOStatus.SDO_ABORTED_INTERNAL) &&
@@ -66,7 +66,7 @@ namespace CanOpen
         private byte getSDOfreeLine(CanOpenDev device,Byte whoami, out Byte line)
         {
             Byte i = 0;
-            for (i = 0; i < 4; i++)
+            for (i = 0; i < SDO_MAX_SIMULTANEOUS_TRANSFERS; i++)
             {
                 if (device.transfers[i].state == SDOStatus.SDO_RESET)
                 {
@@ -163,7 +163,7 @@ namespace CanOpen
             else
                 device.transfers[line].timer = new System.Timers.Timer();
 
-            device.transfers[line].timer.Interval = 3000; /* 3 seconds */
+            device.transfers[line].timer.Interval = SDO_TIMEOUT_MS;
             device.transfers[line].timer.Elapsed -= new System.Timers.ElapsedEventHandler(sdoTransferTimer_Elapsed);
             device.transfers[line].timer.Elapsed += new System.Timers.ElapsedEventHandler(sdoTransferTimer_Elapsed);
             device.transfers[line].timer.AutoReset = false;
@@ -266,14 +266,14 @@ namespace CanOpen
             if (CliServNbr >= 254)
                 return CliServNbr;
 
-            ret = getSDOlineOnUse(device, CliServNbr, 2, out line);
+            ret = getSDOlineOnUse(device, CliServNbr, SDO_CLIENT, out line);
             if (ret == 0)
             {
                 Debug.WriteLine("SDO error : Communication yet established. with node : {0:X}", nodeId);
                 return 0xFF;
             }
             
-            ret = getSDOfreeLine(device, 2, out line);
+            ret = getSDOfreeLine(device, SDO_CLIENT, out line);
             if (ret != 0)
             {
                 Debug.WriteLine("SDO error : No line free, too many SDO in progress. Aborted for node : {0:X}", nodeId);
@@ -331,7 +331,7 @@ namespace CanOpen
             buf[3] = subIndex; /* subindex */
             device.transfers[line].Callback = Callback;
             
-            ret = sendSDO(device, 2, CliServNbr, buf);
+            ret = sendSDO(device, SDO_CLIENT, CliServNbr, buf);
             if (ret != 0)
             {
                 Debug.WriteLine("SDO. Error while sending SDO to node : {0:X}", nodeId);
@@ -409,7 +409,7 @@ namespace CanOpen
             if (CliServNbr >= 254)
                 return CliServNbr;
 
-            ret = getSDOlineOnUse(device,CliServNbr, 2, out line);
+            ret = getSDOlineOnUse(device,CliServNbr, SDO_CLIENT, out line);
             if (ret == 0)
             {
                 Debug.WriteLine("SDO error : Communication yet established. with node : {0:X}", nodeId);
@@ -417,7 +417,7 @@ namespace CanOpen
             }
             
 
-            ret = getSDOfreeLine(device,2, out line);
+            ret = getSDOfreeLine(device,SDO_CLIENT, out line);
             if (ret != 0)
             {
                 Debug.WriteLine("SDO error : No line free, too many SDO in progress. Aborted for node : {0:X}", nodeId);
@@ -454,7 +454,7 @@ namespace CanOpen
 
             device.transfers[line].Callback = Callback;
 
-            ret = sendSDO(device, 2, CliServNbr, buf);
+            ret = sendSDO(device, SDO_CLIENT, CliServNbr, buf);
             if (ret != 0)
             {
                 Debug.WriteLine("SDO. Error while sending SDO to node : {0:X}", nodeId);
@@ -508,14 +508,14 @@ namespace CanOpen
             if (CliServNbr >= 254)
                 return CliServNbr;
 
-            ret = getSDOlineOnUse(device, CliServNbr, 2, out line);
+            ret = getSDOlineOnUse(device, CliServNbr, SDO_CLIENT, out line);
             if (ret == 0)
             {
                 Debug.WriteLine("SDO error : Communication yet established. with node : {0:X}", nodeId);
                 return 0xFF;
             }
 
-            ret = getSDOfreeLine(device, 2, out line);
+            ret = getSDOfreeLine(device, SDO_CLIENT, out line);
             if (ret != 0)
             {
                 Debug.WriteLine("SDO error : No line free, too many SDO in progress. Aborted for node : {0:X}", nodeId);
@@ -578,7 +578,7 @@ namespace CanOpen
             buf[3] = subIndex; /* subindex */
             device.transfers[line].Callback = Callback;
 
-            ret = sendSDO(device, 2, CliServNbr, buf);
+            ret = sendSDO(device, SDO_CLIENT, CliServNbr, buf);
             if (ret != 0)
             {
                 Debug.WriteLine("SDO. Error while sending SDO to node : {0:X}", nodeId);
@@ -605,25 +605,25 @@ namespace CanOpen
             switch (sdoReadDataType)
                 {
                     case 0: iResult = BitConverter.ToString(dataRead, 0, (int)count); break;
-                    case 1: iResult = BitConverter.ToBoolean(dataRead, 0); break;   
-                    case 2: iResult = (sbyte)(dataRead[0]); break;
-                    case 3: iResult = BitConverter.ToInt16(dataRead, 0); break;                    
-                    case 4: iResult = BitConverter.ToInt32(dataRead, 0); break;
-                    case 5: iResult = dataRead[0]; break;
-                    case 6: iResult = BitConverter.ToUInt16(dataRead, 0); break;
-                    case 7: iResult = BitConverter.ToUInt32(dataRead, 0); break;
-                    case 8: iResult = BitConverter.ToSingle(dataRead, 0); break;
-                    case 9: iResult = Encoding.UTF8.GetString(dataRead.TakeWhile(a => a != 0).ToArray());
+                    case (byte)ODType.boolean: iResult = BitConverter.ToBoolean(dataRead, 0); break;   
+                    case (byte)ODType.int8: iResult = (sbyte)(dataRead[0]); break;
+                    case (byte)ODType.int16: iResult = BitConverter.ToInt16(dataRead, 0); break;                    
+                    case (byte)ODType.int32: iResult = BitConverter.ToInt32(dataRead, 0); break;
+                    case (byte)ODType.uint8: iResult = dataRead[0]; break;
+                    case (byte)ODType.uint16: iResult = BitConverter.ToUInt16(dataRead, 0); break;
+                    case (byte)ODType.uint32: iResult = BitConverter.ToUInt32(dataRead, 0); break;
+                    case (byte)ODType.real32: iResult = BitConverter.ToSingle(dataRead, 0); break;
+                    case (byte)ODType.visible_string: iResult = Encoding.UTF8.GetString(dataRead.TakeWhile(a => a != 0).ToArray());
                                 break;
-                    case 0x11: iResult = BitConverter.ToDouble(dataRead, 0); break;
-                    case 0x15: iResult = BitConverter.ToInt64(dataRead, 0); break;
-                    case 0x1B: iResult = BitConverter.ToUInt64(dataRead, 0); break;
+                    case (byte)ODType.real64: iResult = BitConverter.ToDouble(dataRead, 0); break;
+                    case (byte)ODType.int64: iResult = BitConverter.ToInt64(dataRead, 0); break;
+                    case (byte)ODType.uint64: iResult = BitConverter.ToUInt64(dataRead, 0); break;
                     default: iResult = BitConverter.ToString(dataRead, 0, (int)count); break;
                 }
 
             Debug.WriteLine(iResult);
 
-            closeSDOtransfer(device, nodeid, 2);
+            closeSDOtransfer(device, nodeid, SDO_CLIENT);
 
             if (sdoReadResCallback != null)
                 sdoReadResCallback(iResult);
@@ -641,7 +641,7 @@ namespace CanOpen
 
             Debug.WriteLine(iResult);
 
-            closeSDOtransfer(device, nodeid, 2);
+            closeSDOtransfer(device, nodeid, SDO_CLIENT);
 
             if (sdoWriteResCallback != null)
                 sdoWriteResCallback(iResult);
@@ -664,7 +664,7 @@ namespace CanOpen
                 return (SDOStatus.SDO_ABORTED_INTERNAL);
             }
 
-            ret = getSDOlineOnUse(device, CliServNbr, 2, out line);
+            ret = getSDOlineOnUse(device, CliServNbr, SDO_CLIENT, out line);
             if (ret != 0)
             {
                 Debug.WriteLine("SDO error : No line found for communication with node : {0:X}", nodeId);
@@ -718,7 +718,7 @@ namespace CanOpen
             if (CliServNbr >= 254)
                 return (SDOStatus.SDO_ABORTED_INTERNAL);
 
-            ret = getSDOlineOnUse(device, CliServNbr, 2, out line);
+            ret = getSDOlineOnUse(device, CliServNbr, SDO_CLIENT, out line);
             if (ret != 0)
             {
                 Debug.WriteLine("SDO error : No line found for communication with node : {0:X}", nodeId);
@@ -759,7 +759,7 @@ namespace CanOpen
 
         private byte getSDOlineToClose(CanOpenDev device, Byte CliServNbr, Byte whoami, out Byte line)
         {
-            for (Byte i = 0; i < 4; i++)
+            for (Byte i = 0; i < SDO_MAX_SIMULTANEOUS_TRANSFERS; i++)
             {
                 if (device.transfers[i].state != SDOStatus.SDO_RESET &&
                     device.transfers[i].CliServNbr == CliServNbr &&

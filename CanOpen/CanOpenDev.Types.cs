@@ -253,7 +253,7 @@ namespace CanOpen
                 {
                     //send    
                     var Buff = new CanMsg();
-                    ushort boxId = (ushort)(device.NodeID + 0x700);
+                    ushort boxId = (ushort)(device.NodeID + (ushort)CS_Commands.CS_PRODUCER_NMT_ERROR_CONTROL);
                     Buff.ID = boxId;
                     Buff.MsgLen = 1;
                     Buff.MsgType = MsgTypes.MSGTYPE_STANDARD;
