@@ -79,23 +79,23 @@ namespace CanOpen
 
         void PDOInit(CanOpenDev device)
         {
-            UInt16 firstIndex = (UInt16)Indexes.PDO_TRS;
-            UInt16 lastIndex = device.quickIndexFirst.PDO_TRS;
-            UInt16 infcount = device.quickIndexLast.PDO_TRS;
-            if (lastIndex > 0)
-                while (lastIndex <= infcount)
+            UInt16 pdoIndex = (UInt16)Indexes.PDO_TRS;
+            UInt16 index = device.quickIndexFirst.PDO_TRS;
+            UInt16 lastIndex = device.quickIndexLast.PDO_TRS;
+            if (index > 0)
+                while (index <= lastIndex)
                 {
-                    if (device.ObjectDictionary.ContainsKey(firstIndex))
+                    if (device.ObjectDictionary.ContainsKey(pdoIndex))
                     {
-                        List<ODSubEntry> e = device.ObjectDictionary[firstIndex].SubEntry;
+                        List<ODSubEntry> e = device.ObjectDictionary[pdoIndex].SubEntry;
                         if (e.Count >= 6)
                         { e[2].Callbacks.Add(TPDO_Communication_Parameter_Callback);
                             e[3].Callbacks.Add(TPDO_Communication_Parameter_Callback);
                             e[5].Callbacks.Add(TPDO_Communication_Parameter_Callback);
                         }
                     }
-                    firstIndex++;
-                    lastIndex++;
+                    pdoIndex++;
+                    index++;
                 }
             sendPDOevent(device, 0);
         }
@@ -152,14 +152,7 @@ namespace CanOpen
             Byte transmit_type;
             Byte err;
             UInt32 cobID;
-            const StateMachine state2 = StateMachine.state2;
-            const StateMachine state4 = StateMachine.state4;
-            
-            const StateMachine state1 = StateMachine.state1;
-            const StateMachine state5 = StateMachine.state5;
-
-            
-            StateMachine currentState = state2;
+            StateMachine currentState = StateMachine.state2;
             offset = 0;
             Byte pbOffsetBit;
 
@@ -182,29 +175,28 @@ namespace CanOpen
                     {
                         switch(currentState)
                         {
-                            case state2: // Check if CobId matches one of RPDO
+                            case StateMachine.state2: // Check if CobId matches one of RPDO
                                 cobID =   Convert.ToUInt32(device.ObjectDictionary[nextIndex].SubEntry[1].Value);
                                 if(cobID == canMsg.ID)
                                 {
-                                        currentState = state4;
+                                        currentState = StateMachine.state4;
                                         Debug.WriteLine("cobId found at index {0:X}", 0x1400 + offset);
                                 }
                                 else
                                 {
                                     offset = (byte)(offset + 1);
                                     nextIndex = (UInt16)(nextIndex + 1);
-                                    currentState = state2;
+                                    currentState = StateMachine.state2;
                                 }
                                 break;
-                            case state4: // Check the Mapped Variables of the RPDO
+                            case StateMachine.state4: // Check the Mapped Variables of the RPDO
                                 nextIndex = device.quickIndexFirst.PDO_RCV_MAP;
                                 lastIndex = device.quickIndexLast.PDO_RCV_MAP;
                                 numMapped = Convert.ToByte( device.ObjectDictionary[(UInt16) (nextIndex + offset)].SubEntry[0].Value);
                                 pbOffsetBit = 0;
                                 for(i = 0; i < numMapped; i++)
                                 {
-                                    Byte[] resultBuffer = new byte[8];
-                                    Byte[] reply = resultBuffer;
+                                    Byte[] reply = new byte[8];
     
                                     Byte SizeInBit=0;
                                     uint dataSize = 0; 
@@ -223,7 +215,7 @@ namespace CanOpen
                                     // Forbid mapping of nothing
                                     if( SizeInBit > 0 && ( pbOffsetBit + SizeInBit <= canMsg.MsgLen << 3))
                                     {
-                                        CopyBits(SizeInBit, canMsg.Data, (byte)(pbOffsetBit >> 3), (byte)(pbOffsetBit % 8), 0, (byte[]) reply, 0, 0, 0);
+                                        CopyBits(SizeInBit, canMsg.Data, (byte)(pbOffsetBit >> 3), (byte)(pbOffsetBit % 8), 0, reply, 0, 0, 0);
                                         dataSize = (uint)(1 + ((SizeInBit - 1) >> 3));
 
                                         if (SetODEntry(device, (ushort)(map >> 16), (byte)((map >> 8) & 0xFF), reply, dataSize, false) != AbortCodes.OD_SUCCESSFUL)
@@ -264,7 +256,7 @@ namespace CanOpen
             else if(canMsg.MsgType == MsgTypes.MSGTYPE_RTR)
             {
                 Debug.WriteLine("Receive a PDO request cobId : {0:X}", canMsg.ID);
-                currentState = state1;
+                currentState = StateMachine.state1;
                 nextIndex = device.quickIndexFirst.PDO_TRS;
                 lastIndex = device.quickIndexLast.PDO_TRS;
                 
@@ -273,23 +265,23 @@ namespace CanOpen
                     {
                         switch(currentState)    
                         {
-                        case state1:// Check if CobId matches one of TPDO
+                        case StateMachine.state1:// Check if CobId matches one of TPDO
                             cobID = Convert.ToUInt32(device.ObjectDictionary[nextIndex].SubEntry[1].Value);
                             if(cobID == canMsg.ID)
                             {
-                                currentState = state4;
+                                currentState = StateMachine.state4;
                             }
                             else
                             {
                                 offset = (byte) (offset +  1);
                                 nextIndex = (UInt16) (nextIndex +  1);
-                                currentState = state1;
+                                currentState = StateMachine.state1;
                             }
                         break;
-                        case state4: // Check the transmission type of the TPDO
+                        case StateMachine.state4: // Check the transmission type of the TPDO
                             transmit_type =  Convert.ToByte( device.ObjectDictionary[nextIndex].SubEntry[2].Value);
                             if(transmit_type == (byte)TransmissionType.TRANS_RTR){
-                                currentState = state5;
+                                currentState = StateMachine.state5;
                             }
                             else if(transmit_type == (byte)TransmissionType.TRANS_RTR_SYNC)
                             {
@@ -300,7 +292,7 @@ namespace CanOpen
                                 }
                                 else{
                                     Debug.WriteLine("Not ready RTR_SYNC TPDO send current data : {0:X}", canMsg.ID);
-                                    currentState = state5;
+                                    currentState = StateMachine.state5;
                                 }
                              }   
                             else if(transmit_type == (byte)TransmissionType.TRANS_EVENT_PROFILE || transmit_type == (byte)TransmissionType.TRANS_EVENT_SPECIFIC)
@@ -321,7 +313,7 @@ namespace CanOpen
                                 return 0xFF;
                             }
                         break;
-                        case state5: // RTR allowed
+                        case StateMachine.state5: // RTR allowed
                         {
                             CanMsg tPdo = new CanMsg();
                             err = buildPDO(device, offset, tPdo);
@@ -351,18 +343,18 @@ namespace CanOpen
         void PDOStop(CanOpenDev device)
         {
             Byte i = 0;
-            ushort lastIndex = device.quickIndexFirst.PDO_TRS;
-            ushort infcount = device.quickIndexLast.PDO_TRS;
-            if(lastIndex > 0)
+            ushort index = device.quickIndexFirst.PDO_TRS;
+            ushort lastIndex = device.quickIndexLast.PDO_TRS;
+            if(index > 0)
             {
-                while (lastIndex <= infcount)
+                while (index <= lastIndex)
                 {
                     if (device.PDOStatusList[i].event_timer != null) device.PDOStatusList[i].event_timer.Stop();
                     if (device.PDOStatusList[i].inhibit_timer != null) device.PDOStatusList[i].inhibit_timer.Stop();
                     device.PDOStatusList[i].transmit_type_parameter = 0;
                     device.PDOStatusList[i].last_message.ID = 0;
                     i += 1;
-                    lastIndex += 1;
+                    index += 1;
                 }
             }
         }
@@ -587,7 +579,7 @@ namespace CanOpen
         {
             UInt16 _index;
             {
-                _index = (ushort) device.quickIndexFirst.SDO_SVR;
+                _index = device.quickIndexFirst.SDO_SVR;
                 if (nodeId <= 0 || nodeId > NMT_MAX_NODE_ID - 1)
                 {
                     Debug.WriteLine("Invalid NodeID {0:X}", nodeId);
@@ -597,12 +589,12 @@ namespace CanOpen
                 if (_index > 0)
                 {
                     // update client/server configured sdo to the given node id
-                    if (((UInt32)Convert.ToUInt32(device.ObjectDictionary[_index].SubEntry[1].Value) ==
+                    if ((Convert.ToUInt32(device.ObjectDictionary[_index].SubEntry[1].Value) ==
                         (0x600 + device.NodeID)) || device.NodeID == 0xFF)
                     {
                         device.ObjectDictionary[_index].SubEntry[1].Value = 0x600u + nodeId;
                     }
-                    if (((UInt32)Convert.ToUInt32(device.ObjectDictionary[_index].SubEntry[2].Value) ==
+                    if ((Convert.ToUInt32(device.ObjectDictionary[_index].SubEntry[2].Value) ==
                          (0x580 + device.NodeID)) || device.NodeID == 0xFF)
                     {
                         device.ObjectDictionary[_index].SubEntry[2].Value = 0x580u + nodeId;
@@ -611,45 +603,44 @@ namespace CanOpen
                 }
 
                     // update rx/tx-pdos's cob-ids to the given node id
-                    Byte offset_rpdo_cobid = 0;
+                    Byte offset_pdo_cobid = 0;
                     _index = device.quickIndexFirst.PDO_RCV;
-                    UInt16 __index_last = device.quickIndexLast.PDO_RCV;
-                    uint[] rpdo_function_codes = new uint[] {0x200, 0x300, 0x400, 0x500};
+                    UInt16 _index_last = device.quickIndexLast.PDO_RCV;
+                    uint[] pdo_function_codes = new uint[] {0x200, 0x300, 0x400, 0x500};
                     if (_index > 0)
-                        while (_index <= __index_last && offset_rpdo_cobid < 4)
+                        while (_index <= _index_last && offset_pdo_cobid < 4)
                         {
 
                             //read out current cob_id configurations of rpdo and set them
                             //to old node id + offset or given cob id if DEFAULT_NODE_ID
 
-                            if (((UInt32)Convert.ToUInt32(device.ObjectDictionary[_index].SubEntry[1].Value) ==
-                                 (rpdo_function_codes[offset_rpdo_cobid] + device.NodeID)) ||
+                            if ((Convert.ToUInt32(device.ObjectDictionary[_index].SubEntry[1].Value) ==
+                                 (pdo_function_codes[offset_pdo_cobid] + device.NodeID)) ||
                                 device.NodeID == 0xFF)
                                 device.ObjectDictionary[_index].SubEntry[1].Value =
-                                    rpdo_function_codes[offset_rpdo_cobid] + nodeId;
+                                    pdo_function_codes[offset_pdo_cobid] + nodeId;
 
-                            offset_rpdo_cobid += 1;
+                            offset_pdo_cobid += 1;
                             _index += 1;
                         }
 
 
-                    offset_rpdo_cobid = 0;
                     _index = device.quickIndexFirst.PDO_TRS;
-                    __index_last = device.quickIndexLast.PDO_TRS;
-                    rpdo_function_codes = new uint[] {0x180, 0x280, 0x380, 0x480};
-                    offset_rpdo_cobid = 0;
+                    _index_last = device.quickIndexLast.PDO_TRS;
+                    pdo_function_codes = new uint[] {0x180, 0x280, 0x380, 0x480};
+                    offset_pdo_cobid = 0;
                     if (_index > 0)
-                        while (_index <= __index_last && offset_rpdo_cobid < 4)
+                        while (_index <= _index_last && offset_pdo_cobid < 4)
                         {
 
                             //read out current cob_id configurations of tpdo and set them to old node id + offset or given cob id if DEFAULT_NODE_ID
-                            if (((UInt32)Convert.ToUInt32(device.ObjectDictionary[_index].SubEntry[1].Value) ==
-                                 (rpdo_function_codes[offset_rpdo_cobid] + device.NodeID)) ||
+                            if ((Convert.ToUInt32(device.ObjectDictionary[_index].SubEntry[1].Value) ==
+                                 (pdo_function_codes[offset_pdo_cobid] + device.NodeID)) ||
                                 device.NodeID == 0xFF)
                                 device.ObjectDictionary[_index].SubEntry[1].Value =
-                                    rpdo_function_codes[offset_rpdo_cobid] + nodeId;
+                                    pdo_function_codes[offset_pdo_cobid] + nodeId;
 
-                            offset_rpdo_cobid += 1;
+                            offset_pdo_cobid += 1;
                             _index += 1;
                         }
                 
@@ -686,7 +677,7 @@ namespace CanOpen
             //Start all the heartbeat consumer timers
             for (i = 0; i < device.ConsumerHeartbeatCount; i++)
             {
-                UInt64 time = (UInt16)(device.ConsumerHeartbeatEntries[i] & (uint)0xFFFF);
+                UInt64 time = (UInt16)(device.ConsumerHeartbeatEntries[i] & 0xFFFF);
                 if (time != 0)
                 {
                     if (device.ConsumerHeartbeatTimers[i] == null) device.ConsumerHeartbeatTimers[i] = new Timer();

@@ -671,7 +671,7 @@ namespace CanOpen
                     intTemp = System.Convert.ToUInt32(device.ObjectDictionary[pdo_ind_map].SubEntry[i+1].Value);
                     Index = (UInt16)(intTemp >> 16);
                     SubIndex = (byte)(intTemp >> 8);
-                    SizeInBits = (UInt32)(intTemp & 0xFF);
+                    SizeInBits = intTemp & 0xFF;
 
                     if (SizeInBits > 0 && (pdoSize + SizeInBits) <= maxPdoSize * 8)
                     {
@@ -679,9 +679,6 @@ namespace CanOpen
                         Debug.WriteLine("got mapping parameter : {0:X}", intTemp);
                         Debug.WriteLine("at index : {0:X}", pdo_ind_map);
                         Debug.WriteLine("sub-index : {0:X}", i + 1);
-
-                        if (Index == 0x200C)
-                            Debug.WriteLine("sub-index : {0:X}", i + 1);
 
                         if (GetODEntry(device,Index, SubIndex, ref DestData, ref Size, ref Type, 0, 0) != AbortCodes.OD_SUCCESSFUL)
                         {

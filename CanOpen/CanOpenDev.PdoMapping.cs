@@ -140,19 +140,19 @@ namespace CanOpen
                     Debug.WriteLine("Got mapping parameter at index: " + TargetIndex.ToString("X4"));
 
                     // the mapped object's index is held in the upper bits of the mapping entry
-                    ushort tmp = (ushort)(Convert.ToUInt32(entry.SubEntry[i].Value) >> 16); 
+                    ushort mappedIndex = (ushort)(Convert.ToUInt32(entry.SubEntry[i].Value) >> 16); 
                     
                     // get entry from second object dictionary
-                    ODEntry temp = source.ObjectDictionary[tmp];
+                    ODEntry mappedEntry = source.ObjectDictionary[mappedIndex];
 
                     // change index offset and add to our object dictionary
-                    IndexOffset = ((uint)tmp - (uint)TargetIndex) << 8;
-                    foreach (var sub in temp.SubEntry)
+                    IndexOffset = ((uint)mappedIndex - (uint)TargetIndex) << 8;
+                    foreach (var sub in mappedEntry.SubEntry)
                     {
                         sub.Index -= IndexOffset;
                     }
-                    temp.Index -= IndexOffset;
-                    ObjectDictionary[TargetIndex] = temp;
+                    mappedEntry.Index -= IndexOffset;
+                    ObjectDictionary[TargetIndex] = mappedEntry;
                     entry.SubEntry[i].Value = ((uint)TargetIndex << 16) | (Convert.ToUInt32(entry.SubEntry[i].Value) & 0xFFFF);
                 }
                 // now add the mapping parameter entry

@@ -637,7 +637,7 @@ namespace CanOpen
             if (getWriteResultNetworkDict(device, nodeid, out abortCode) != CanOpenDev.SDOStatus.SDO_FINISHED)
                 iResult = string.Format("Result : Failed in getting information for slave: {0:X}, AbortCode: {1:X}", nodeid, abortCode);
             else
-                iResult = string.Format("SDO Wrtie: Send data OK");
+                iResult = "SDO Wrtie: Send data OK";
 
             Debug.WriteLine(iResult);
 
