@@ -59,11 +59,11 @@ namespace CanOpen
             while(NbBits > 0)
             {
                 SByte iBitDiff = (SByte) (DestBitIndex - SrcBitIndex);
-                Byte ucSoure =  iBitDiff > 0 ? (Byte)(SrcByteArray[SrcByteIndex] << iBitDiff) : (Byte)(SrcByteArray[SrcByteIndex] >> -iBitDiff);
+                Byte ucSource =  iBitDiff > 0 ? (Byte)(SrcByteArray[SrcByteIndex] << iBitDiff) : (Byte)(SrcByteArray[SrcByteIndex] >> -iBitDiff);
                 Byte ucFreeBitsSrc = (iBitDiff > 0) ? (byte)(8 - DestBitIndex) : (byte)(8 - SrcBitIndex);
                 Byte ucMaxBitsToCopy = (ucFreeBitsSrc > NbBits) ? NbBits : ucFreeBitsSrc;
                 Byte ucMask = (byte)(255 << DestBitIndex + ucMaxBitsToCopy | 255 >> (8- DestBitIndex));
-                Byte ucDest = (byte)(ucSoure & ~ucMask);
+                Byte ucDest = (byte)(ucSource & ~ucMask);
 
                 DestByteArray[DestByteIndex] &= ucMask;
                 DestByteArray[DestByteIndex] |= ucDest;

@@ -18,7 +18,7 @@ namespace CanOpen
         private const byte NMT_Stop_Node = 0x02;
         private const byte NMT_Enter_PreOperational = 0x80;
         private const byte NMT_Reset_Node = 0x81;
-        private const byte NMT_Reset_Comunication = 0x82;
+        private const byte NMT_Reset_Communication = 0x82;
 
         private const int NMT_MAX_NODE_ID = 128; // +1 because of nodeId 0 == master
 
@@ -28,7 +28,7 @@ namespace CanOpen
             CS_STOP = NMT_Stop_Node,
             CS_ENTER_PRE_OPERATIONAL = NMT_Enter_PreOperational,
             CS_RESET_NODE = NMT_Reset_Node,
-            CS_RESET_COMMUNICATION = NMT_Reset_Comunication
+            CS_RESET_COMMUNICATION = NMT_Reset_Communication
         }
 
         enum CS_Commands : ushort
@@ -557,7 +557,7 @@ namespace CanOpen
                         break;
                     case "[DeviceInfo]":
                         //Information about the device described in the file
-                        // Se si analizzano più file EDF possono sovrapporsi le informazioni del dispositivo (bisogna aver cura di caricare i dati corretti)
+                        // Se si analizzano più file EDS possono sovrapporsi le informazioni del dispositivo (bisogna aver cura di caricare i dati corretti)
                         foreach (string line in section.Where(a => a != "[DeviceInfo]"))
                         {
                             String[] values = line.Split('=');
