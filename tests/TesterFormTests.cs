@@ -131,6 +131,8 @@ namespace CanOpenTester.Tests
                 FindOpen(dialog).PerformClick();
             };
             timer.Start();
+            // the dialog opens where the chosen file is, not in the folder Mono remembers, which may be gone
+            ((OpenFileDialog)typeof(CANopenMaster).GetField("openEDSFileDialog", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).InitialDirectory = Path.GetDirectoryName(chosen);
             Click("tabPageControl", button);
 
             Assert.Equal(chosen, Get<TextBox>(box).Text);
