@@ -88,7 +88,7 @@ namespace CanOpen
                     if (device.ObjectDictionary.ContainsKey(pdoIndex))
                     {
                         List<ODSubEntry> e = device.ObjectDictionary[pdoIndex].SubEntry;
-                        if (e.Count >= 6)
+                        if (e.Count >= 6 && !e[2].Callbacks.Contains(TPDO_Communication_Parameter_Callback))
                         { e[2].Callbacks.Add(TPDO_Communication_Parameter_Callback);
                             e[3].Callbacks.Add(TPDO_Communication_Parameter_Callback);
                             e[5].Callbacks.Add(TPDO_Communication_Parameter_Callback);

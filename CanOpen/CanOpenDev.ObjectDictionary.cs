@@ -23,7 +23,7 @@ namespace CanOpen
             //Entry does not exist in OD
             if (!device.ObjectDictionary.ContainsKey(wIndex))
             {
-                returnCode = AbortCodes.OD_NO_SUCH_SUBINDEX;
+                returnCode = AbortCodes.OD_NO_SUCH_OBJECT;
             }
             else if (device.ObjectDictionary[wIndex].SubEntry.Count <= bSubindex)
             {
@@ -288,7 +288,7 @@ namespace CanOpen
                 }
             }
 
-            returnCode = AbortCodes.OD_NO_SUCH_SUBINDEX;
+            returnCode = device.ObjectDictionary.ContainsKey(index) ? AbortCodes.OD_NO_SUCH_SUBINDEX : AbortCodes.OD_NO_SUCH_OBJECT;
 
         endInit: return returnCode;
 
@@ -306,7 +306,7 @@ namespace CanOpen
                 else
                     return false;
             }
-            return true;
+            return entry != null;
         }
 
         public bool ChangeParameter(UInt16 index, byte subindex, object newValue)
@@ -374,7 +374,7 @@ namespace CanOpen
                     case ODType.int24:
                         return value;
                     case ODType.real64:
-                        return value;
+                        return Convert.ToDouble(value);
                     case ODType.int40:
                         return value;
                     case ODType.int48:
@@ -382,7 +382,10 @@ namespace CanOpen
                     case ODType.int56:
                         return value;
                     case ODType.int64:
-                        return value;
+                        if (value.Contains("0x"))
+                            return Convert.ToInt64(value.Replace("0x", ""), 16);
+                        else
+                            return Convert.ToInt64(value);
                     case ODType.uint24:
                         return value;
                     case ODType.uint40:
@@ -392,7 +395,10 @@ namespace CanOpen
                     case ODType.uint56:
                         return value;
                     case ODType.uint64:
-                        return value;
+                        if (value.Contains("0x"))
+                            return Convert.ToUInt64(value.Replace("0x", ""), 16);
+                        else
+                            return Convert.ToUInt64(value);
                     case ODType.pdo_communication_parameter:
                         return value;
                     case ODType.pdo_mapping:

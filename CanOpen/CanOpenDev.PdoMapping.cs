@@ -254,7 +254,7 @@ namespace CanOpen
                 //load dictionary
                 var sectionList = new List<string>();
                 var firstsection = false;
-                do
+                while (!file.EndOfStream)
                 {
                     var s = file.ReadLine();
 
@@ -280,7 +280,6 @@ namespace CanOpen
                         sectionList.Add(s);
                     }
                 }
-                while (!file.EndOfStream);
 
                 //process the last section of the file. also the first section if there is no section in the file.
                 ProcessSection(sectionList, this);

@@ -138,7 +138,7 @@ namespace CanOpen
             if (device.ObjectDictionary.ContainsKey(0x1003))
             {
                 List<ODSubEntry> subEntries = device.ObjectDictionary[0x1003].SubEntry; 
-                if (subEntries.Count >= 1)
+                if (subEntries.Count >= 1 && !subEntries[0].Callbacks.Contains(OnNumberOfErrorsUpdate))
                 {
                     subEntries[0].Callbacks.Add(OnNumberOfErrorsUpdate);
                 }
@@ -610,7 +610,7 @@ namespace CanOpen
                                         device.mandatoryObjects.Add(UInt16.Parse(values[1].Replace("0x", ""), System.Globalization.NumberStyles.HexNumber));
                                     }
                                 }
-                                catch (Exception) { }
+                                catch (Exception ex) { Debug.WriteLine("Object list entry not read: {0}, {1}", line, ex.Message); }
                             }
                         }
                         break;
@@ -630,7 +630,7 @@ namespace CanOpen
                                         device.optionalObjects.Add(UInt16.Parse(values[1].Replace("0x", ""), System.Globalization.NumberStyles.HexNumber));
                                     }
                                 }
-                                catch (Exception) { }
+                                catch (Exception ex) { Debug.WriteLine("Object list entry not read: {0}, {1}", line, ex.Message); }
                             }
                         }
                         break;
@@ -650,7 +650,7 @@ namespace CanOpen
                                         device.manufacturerObjects.Add(UInt16.Parse(values[1].Replace("0x", ""), System.Globalization.NumberStyles.HexNumber));
                                     }
                                 }
-                                catch (Exception) { }
+                                catch (Exception ex) { Debug.WriteLine("Object list entry not read: {0}, {1}", line, ex.Message); }
                             }
                         }
                         break;

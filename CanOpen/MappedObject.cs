@@ -26,10 +26,13 @@ public class MappedObject
 			{
 				if (this.entry.Value.GetType() == value.GetType())
 					this.entry.Value = value;
+				else
+					throw new ArgumentException("Value is not a " + this.entry.Value.GetType().Name);
 			}
 			catch (Exception e)
 			{
 				System.Diagnostics.Debug.WriteLine("Exception while setting MappedObject Value: " + e.Message);
+				throw;
 			}
 		}
 	}

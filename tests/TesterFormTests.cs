@@ -172,7 +172,7 @@ namespace CanOpenTester.Tests
             Assert.Equal("SDO Read:1234", Read(0x2000, "UInt16"));
             Assert.Equal("SDO Write:SDO Wrtie: Send data OK", Write(0x2002, "String", "Hello CANopen"));
             Assert.Equal("SDO Read:Hello CANopen", Read(0x2002, "String"));
-            Assert.Contains("AbortCode :06090011", Read(0x3000, "UInt32"));
+            Assert.Contains("AbortCode :06020000", Read(0x3000, "UInt32"));
             Assert.Contains("AbortCode: 06010002", Write(0x1000, "UInt32", "1"));
         }
 
@@ -196,6 +196,12 @@ namespace CanOpenTester.Tests
             Write(0x2000, "UInt16", "4711");
             Assert.True(WaitFor(() => ValueBox("flowPanelRX", "Slave Actual Value").Text == "4711", 500));
             Assert.Equal((ushort)0, Master.ObjectDictionary[0x2000].SubEntry[0].Value); // the master's own object is left alone
+
+            // an empty slave EDS file maps nothing
+            Click("tabPageControl", "btnStopMaster");
+            Get<TextBox>("tbSlaveEDSFile").Text = Path.GetTempFileName();
+            StartMaster();
+            Assert.Empty(Listed("flowPanelRX"));
         }
 
         [Fact]
