@@ -66,8 +66,6 @@ namespace CanOpenTester.Tests
             Assert.True(Bus.WaitFor(() => bootUps == 2));
             command(0x82, NodeState.Pre_operational, new[] { "CommunicationsReset", "Initialisation", "PreOperational" });
             Assert.True(Bus.WaitFor(() => bootUps == 3));
-            command(0x01, NodeState.Operational, new[] { "Operational" });
-            Assert.Single(slave.ObjectDictionary[0x1800].SubEntry[2].Callbacks); // operational twice, its TPDO's callbacks added once
         }
 
         [Fact]

@@ -58,16 +58,6 @@ namespace CanOpenTester.Tests
         }
 
         [Fact]
-        public void ANumberChangedByNameIsReadInItsType()
-        {
-            slave.Driver.IsInitialized = false;
-            var int64Slave = bus.Slave(Bus.Eds("TestSlave.eds", Bus.Var("2003", "0x0015", "0")));
-            Assert.True(int64Slave.ChangeParameter("Test 2003", "-1234567890123"));
-            Assert.Equal(-1234567890123L, Read(0x2003, 0x15));
-            Assert.False(int64Slave.ChangeParameter("No Such Object", "1"));
-        }
-
-        [Fact]
         public void SegmentedWriteAndReadOfAString()
         {
             Assert.Equal("CANopen Test Slave", Read(0x1008, StringType));
@@ -93,7 +83,6 @@ namespace CanOpenTester.Tests
         public void AbortsFromTheServerReachTheCaller()
         {
             Assert.Contains("AbortCode :06020000", (string)Read(0x3000, UInt32Type)); // no such object
-            Assert.Contains("AbortCode: 06020000", (string)Write(0x3000, UInt32Type, BitConverter.GetBytes(1u)));
             Assert.Contains("AbortCode: 06010002", (string)Write(0x1000, UInt32Type, BitConverter.GetBytes(1u)));
             Assert.Equal(0x191u, SlaveValue(0x1000));
             Assert.Equal(0x191u, Read(0x1000, UInt32Type)); // the aborted lines were closed

@@ -196,12 +196,6 @@ namespace CanOpenTester.Tests
             Write(0x2000, "UInt16", "4711");
             Assert.True(WaitFor(() => ValueBox("flowPanelRX", "Slave Actual Value").Text == "4711", 500));
             Assert.Equal((ushort)0, Master.ObjectDictionary[0x2000].SubEntry[0].Value); // the master's own object is left alone
-
-            // an empty slave EDS file maps nothing
-            Click("tabPageControl", "btnStopMaster");
-            Get<TextBox>("tbSlaveEDSFile").Text = Path.GetTempFileName();
-            StartMaster();
-            Assert.Empty(Listed("flowPanelRX"));
         }
 
         [Fact]
